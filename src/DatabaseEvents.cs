@@ -164,6 +164,9 @@ public class DatabaseEvents : MonoBehaviour
         spawnedButtons.Add(sessionButton);
     }
 
+    /// <summary>Hosts the selected session (the choose button): GMData unpacks it, then starts hosting.</summary>
+    public void ChooseSession() => Evleren.Ardent.Data.GMData.Instance.StartCoroutine(Evleren.Ardent.Data.GMData.Instance.InitSessionData());
+
     public void CleanUp()
     {
         if (m_playerReference != null)

@@ -97,6 +97,7 @@ public class GMUIManager : UIController
         GMData.Instance.currentStageTransform = GMData.Instance.sessionInit.currentSessionData.GetFirstStageTransform();
 
         DisplayPrefabMarker();
+        InitUI();
     }
     #endregion
 

@@ -21,6 +21,17 @@ public class MenuUIController : MonoBehaviour
 
     public const int targetIndex = 10;
 
+    /// <summary>
+    /// Indexes of menuElements used by name from the player's network manager.
+    /// </summary>
+    public enum MenuElements
+    {
+        /// <summary>The player's lobby listing the hosts found.</summary>
+        LobbyPanel = 2,
+        /// <summary>Shown once connected to a host: the player picks the character to play.</summary>
+        SelectRole = 3
+    }
+
     #region Unity_Functions
     void Awake()
     {
@@ -101,7 +112,7 @@ public class MenuUIController : MonoBehaviour
     {
         Evleren.Ardent.Data.GMData gmData = Evleren.Ardent.Data.GMData.Instance;
 
-        Evleren.Ardent.Data.Session session = gmData.sessionInit.currentSessionData;
+        Session session = gmData.sessionInit.currentSessionData;
         if (session != null)
         {
 
@@ -147,9 +158,9 @@ public class MenuUIController : MonoBehaviour
     {
         Debug.Log("Loading GMCreation Kit");
 
-        CoreFileIO.CheckFileDirectory(Application.persistentDataPath + "/CampaignCreation/");
+        CoreFileIO.CheckFileDirectory(Application.persistentDataPath + "/CampaignCreation/", true);
 
-        List<string> deleteList = CoreFileIO.GetFilesFromDirectoryFull(Application.persistentDataPath + "/CampaignCreation/", false);
+        List<string> deleteList = CoreFileIO.GetFilesFromDirectoryFull(Application.persistentDataPath + "/CampaignCreation/", false, false);
 
         foreach (string fileToDelete in deleteList)
         {

@@ -5,7 +5,6 @@ using UnityEngine.SceneManagement;
 using System.Collections;
 using System.Collections.Generic;
 
-using Session = global::Session;
 using Evleren.Core.Networking;
 using Evleren.Ardent.UI;
 using WaitForSeconds = UnityEngine.WaitForSeconds;

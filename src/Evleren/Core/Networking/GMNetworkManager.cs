@@ -101,7 +101,7 @@ namespace Evleren.Core.Networking
                 ip = myIP,
                 id = 99,
                 name = "Game Master",
-                uniqueId = FirebaseFriends.auth.CurrentUser.UserId
+                uniqueId = FirebaseFriends.FirebaseFriends.auth.CurrentUser.UserId
             };
             connClients.Add(_hostInfo);
             m_dataSentToPlayers.Add(_hostInfo.uniqueId, new PlayerRecievedData() { playerData = _hostInfo });

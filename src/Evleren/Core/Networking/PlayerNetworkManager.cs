@@ -318,15 +318,15 @@ namespace Evleren.Core.Networking
             netClient.RegisterHandler(MsgType.Error, ClientOnError);
 
             //Ardent data messaging
-            netClient.RegisterHandler((short)NetMsgType.ModifyVisibility, ClientOnVisibilityUpdateData);
-            netClient.RegisterHandler((short)NetMsgType.StartSession, ClientOnSessionData);
-            netClient.RegisterHandler((short)NetMsgType.SendMessage, ClientOnArdentMessageData);
+            netClient.RegisterHandler((short)NetworkSendCodes.VisibilityUpdate, ClientOnVisibilityUpdateData);
+            netClient.RegisterHandler((short)NetworkSendCodes.SessionData, ClientOnSessionData);
+            netClient.RegisterHandler((short)NetworkSendCodes.ArdentMessageData, ClientOnArdentMessageData);
 
             //Party Information
-            netClient.RegisterHandler((short)NetMsgType.SendPartyInfo, ClientRecievedPartyInfo);
+            netClient.RegisterHandler((short)NetworkSendCodes.PartyData, ClientRecievedPartyInfo);
 
             //Old State Information
-            netClient.RegisterHandler((short)NetMsgType.PullOldStates, ClientOnRecievedOldData);
+            netClient.RegisterHandler((short)NetworkSendCodes.PreviousVisData, ClientOnRecievedOldData);
 
             // Connect returns at once; ClientOnConnect or ClientOnError runs later when the
             // attempt finishes.
@@ -348,7 +348,7 @@ namespace Evleren.Core.Networking
             ClientInfo _cInfo = new ClientInfo();
             _cInfo.clientName = AppManager.Instance.playerName;
             _cInfo.firebaseId = FirebaseFriends.FirebaseFriends.user.UserId;
-            netClient.Send((short)NetMsgType.MyInfoData, _cInfo);
+            netClient.Send((short)NetworkSendCodes.ClientInfo, _cInfo);
             DataStorage.Instance.SendCharToGM();
             MenuUIController.Instance.EnableMenuElement((int)MenuUIController.MenuElements.SelectRole);
         }
@@ -370,7 +370,7 @@ namespace Evleren.Core.Networking
             };
 
             Debug.LogFormat("Send character data. Char Name: {0}. Asset Bundle: {1}. Prefab Name: {2}.", _toSend.characterName, _toSend.assetBundleName, _toSend.prefabName);
-            netClient.Send((short)NetMsgType.SendCharData, _dataToSend);
+            netClient.Send((short)NetworkSendCodes.CharData, _dataToSend);
         }
 
         /// <summary>
@@ -384,7 +384,7 @@ namespace Evleren.Core.Networking
             // The message goes out as bytes under the same SendMessage type that
             // ClientOnArdentMessageData reads when the host replies.
             _messageData.ardentMessage = _ardentMessage.ToByteArray();
-            netClient.Send((short)NetMsgType.SendMessage, _messageData);
+            netClient.Send((short)NetworkSendCodes.ArdentMessageData, _messageData);
         }
 
         /// <summary>
@@ -422,7 +422,7 @@ namespace Evleren.Core.Networking
         void ClientOnError(NetworkMessage message)
         {
             // Only the error code is logged; the connection state is left as it is.
-            var _msg = message.ReadMessage<NetworkSystem.ErrorMessage>();
+            var _msg = message.ReadMessage<UnityEngine.Networking.NetworkSystem.ErrorMessage>();
             Debug.Log("[CLIENT] > Got an ERROR, " + _msg.errorCode);
         }
         #region Ardent Data Functions

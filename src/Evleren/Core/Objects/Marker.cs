@@ -198,8 +198,8 @@ namespace Evleren.Core.Objects
 
             //Scale the marker object
             float _scaleParam;
-            // SmallPlay gives a uniform scale of 0.1, any other play state gives 0.2.
-            if (m_viewData.playModeSelectedState == ViewStateSelector.PlayState.SmallPlay)
+            // The approach state gives a uniform scale of 0.1, any other play state gives 0.2.
+            if (m_viewData.playModeSelectedState == VisState.e_Approach)
             {
                 _scaleParam = 0.1f;
             }

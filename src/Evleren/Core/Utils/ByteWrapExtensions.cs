@@ -1,0 +1,45 @@
+using System;
+
+namespace Evleren.Core.Utils
+{
+    /// <summary>
+    /// Helpers for the app's ByteWrap formats: strings carry a presence flag so null reads back as null, and Build sizes,
+    /// writes and trims a buffer the way Session does.
+    /// </summary>
+    static class ByteWrapExtensions
+    {
+        /// <summary>Bytes SetString writes for the given string.</summary>
+        public static int SizeOf(string _value)
+        {
+            return 3 + (_value == null ? 0 : _value.Length * 2);
+        }
+
+        /// <summary>Writes a presence flag, then the characters when the string is not null.</summary>
+        public static void SetString(this ByteWrap _wrap, string _value)
+        {
+            _wrap.SetBool(_value != null);
+            if (_value != null)
+            {
+                _wrap.SetCharArray(_value.ToCharArray());
+            }
+        }
+
+        /// <summary>Reads what SetString wrote.</summary>
+        public static string GetString(this ByteWrap _wrap)
+        {
+            return _wrap.GetBool() ? new string(_wrap.GetCharArray()) : null;
+        }
+
+        /// <summary>Runs the writer on a buffer of at least the given size and returns exactly the bytes written.</summary>
+        public static byte[] Build(int _size, Action<ByteWrap> _write)
+        {
+            // ByteWrap's setters want a few spare bytes past the last value, hence the slack.
+            byte[] buffer = new byte[_size + 8];
+            ByteWrap byteWrap = new ByteWrap(buffer);
+            _write(byteWrap);
+            byte[] exactSized = new byte[byteWrap.CurrentIndex()];
+            Array.Copy(buffer, exactSized, exactSized.Length);
+            return exactSized;
+        }
+    }
+}

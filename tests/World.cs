@@ -1,0 +1,37 @@
+// Test helper: a fresh engine world, device folder and Firebase folder for each test.
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>Base of the tests: resets the engine and points the stand-ins at new temporary folders.</summary>
+    public abstract class World : IDisposable
+    {
+        /// <summary>This test's own folder.</summary>
+        protected readonly string Home = Directory.CreateTempSubdirectory("ardent-test-").FullName;
+
+        protected World()
+        {
+            Engine.Reset();
+            Debug.Output = null;
+            Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(Home, "device")).FullName;
+            Firebase.FirebaseApp.DataFolder = Path.Combine(Home, "firebase");
+        }
+
+        /// <summary>Runs frames until the condition holds; fails the test on a time-out.</summary>
+        protected static void Until(Func<bool> _condition, float _seconds = 10f)
+        {
+            Assert.True(Engine.RunUntil(_condition, _seconds), "timed out");
+        }
+
+        public virtual void Dispose()
+        {
+            UnityEngine.Networking.NetworkTransport.Shutdown();
+            Engine.Reset();
+        }
+    }
+}

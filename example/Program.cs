@@ -218,7 +218,7 @@ namespace Example
         /// <summary>The text of an object's own label (its first child Text).</summary>
         static string Label(GameObject _go)
         {
-            return _go.GetComponentsInChildren<Text>().FirstOrDefault()?.text;
+            return _go.GetComponentsInChildren<Text>().FirstOrDefault()?.text.Replace("\n", " / ");
         }
 
         #endregion
@@ -266,7 +266,8 @@ namespace Example
         {
             if (_go.GetComponent<Button>() is Button b)
             {
-                return $"[{Label(_go) ?? _go.name}]" + (b.interactable ? "" : " (off)");
+                bool marked = b.image != null && !b.image.color.Equals(Color.white);
+                return $"[{Label(_go) ?? _go.name}]" + (b.interactable ? "" : " (off)") + (marked ? " *" : "");
             }
             if (_go.GetComponent<InputField>() is InputField f)
             {
@@ -287,7 +288,7 @@ namespace Example
             }
             if (_go.GetComponent<Text>() is Text x)
             {
-                return string.IsNullOrEmpty(x.text) ? null : $"\"{x.text.Replace("\n", " / ")}\"";
+                return string.IsNullOrEmpty(x.text) ? null : $"\"{Label(_go)}\"";
             }
             if (_go.GetComponent<Image>() is Image i && i.sprite != null)
             {

@@ -104,8 +104,9 @@ public class AssetBundleHandler : MonoBehaviour
         string[] assets = _bundle.GetAllAssetNames();
         string bare = Path.GetFileNameWithoutExtension(_assetName);
         Func<string, string, bool> same = (_a, _b) => string.Equals(_a, _b, StringComparison.OrdinalIgnoreCase);
+        // A full path must match exactly; only a bare name (with or without extension) matches an asset in any folder.
         return assets.FirstOrDefault(_a => same(_a, _assetName))
-            ?? assets.FirstOrDefault(_a => same(Path.GetFileNameWithoutExtension(_a), _assetName) || same(Path.GetFileNameWithoutExtension(_a), bare));
+            ?? (_assetName.Contains('/') ? null : assets.FirstOrDefault(_a => same(Path.GetFileNameWithoutExtension(_a), bare)));
     }
     #endregion
 

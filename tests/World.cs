@@ -22,6 +22,29 @@ namespace Tests
             Firebase.FirebaseApp.DataFolder = Path.Combine(Home, "firebase");
         }
 
+        /// <summary>Starts a device of the example as `dotnet run --project example` does: the menu scene, or the creation kit's.</summary>
+        protected void StartDevice(string _name = "device", bool _kit = false)
+        {
+            Example.Program.Configure(Home, _name);
+            Debug.Output = null;
+            Example.Program.Start(_kit ? Example.Program.KitMenu : Example.Program.Menu);
+            Engine.RunFor(0.3f);
+        }
+
+        /// <summary>Carries out user actions one by one as typed into the example, letting each settle; returns the screen.</summary>
+        protected static string Act(params string[] _lines)
+        {
+            foreach (string line in _lines)
+            {
+                lock (Engine.Gate)
+                {
+                    Assert.Equal("", Example.Program.Command(line));
+                }
+                Engine.RunFor(0.3f);
+            }
+            return Example.Program.Screen();
+        }
+
         /// <summary>Runs frames until the condition holds; fails the test on a time-out.</summary>
         protected static void Until(Func<bool> _condition, float _seconds = 10f)
         {

@@ -159,17 +159,13 @@ namespace Example
                 case "drag":
                     int cut = rest.LastIndexOf(' ');
                     ReorderableList list = cut < 0 ? null : Find<ReorderableList>(rest.Substring(cut + 1), null, null);
-                    Transform item = cut < 0 ? null : Find<Transform>(rest.Substring(0, cut), null, Label);
+                    Transform item = cut < 0 ? null : Find<Transform>(rest.Substring(0, cut), _t => _t.parent != null && _t.parent.parent != null &&
+                                                                            _t.parent.parent.GetComponent<ReorderableList>()?.Content == _t.parent, Label);
                     if (list == null || item == null)
                     {
                         return $"Can't drag '{rest}'.";
                     }
-                    Transform from = item.parent;
-                    while (from != null && from.GetComponent<ReorderableList>() == null)
-                    {
-                        from = from.parent;
-                    }
-                    return from != null && from.GetComponent<ReorderableList>().Drag(item.gameObject, list) ? "" : "The drop was refused.";
+                    return item.parent.parent.GetComponent<ReorderableList>().Drag(item.gameObject, list) ? "" : "The drop was refused.";
                 case "marker":
                     string[] m = rest.Split(' ');
                     return $"{VuforiaBehaviour.ShowMarker(m[0], m.Length < 2 || m[1] != "lost")} target(s) saw it.";

@@ -286,6 +286,11 @@ namespace Example
             {
                 return string.IsNullOrEmpty(x.text) ? null : $"\"{Label(_go)}\"";
             }
+            if (_go.GetComponent<TrackableBehaviour>() is TrackableBehaviour m && m.CurrentStatus == TrackableBehaviour.Status.TRACKED)
+            {
+                var shown = _go.GetComponentsInChildren<Transform>().Where(_t => _t != _go.transform && _t.childCount == 0);
+                return $"marker {m.TrackableName} shows: {string.Join(", ", shown.Select(_t => _t.name))}";
+            }
             if (_go.GetComponent<Image>() is Image i && i.sprite != null)
             {
                 return $"{_go.name}: image {i.sprite.name}";

@@ -1,6 +1,7 @@
 // Test helper: a fresh engine world, device folder and Firebase folder for each test.
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +21,13 @@ namespace Tests
             Debug.Output = null;
             Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(Home, "device")).FullName;
             Firebase.FirebaseApp.DataFolder = Path.Combine(Home, "firebase");
+            NewProcess();
+        }
+
+        /// <summary>Drops the sign-in the auth stand-in holds in memory, as a new process would (it reads the device's session file again).</summary>
+        protected static void NewProcess()
+        {
+            typeof(Firebase.Auth.FirebaseAuth).GetField("s_default", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         /// <summary>Starts a device of the example as `dotnet run --project example` does: the menu scene, or the creation kit's.</summary>
@@ -55,6 +63,7 @@ namespace Tests
         {
             UnityEngine.Networking.NetworkTransport.Shutdown();
             Engine.Reset();
+            NewProcess();
         }
     }
 }

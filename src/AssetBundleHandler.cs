@@ -128,22 +128,7 @@ public class AssetBundleHandler : MonoBehaviour
         Debug.Log("Asset bundle cache cleared");
     }
 
-    /// <summary>The platform folder of the bundles in storage (as DownloadAsset names it).</summary>
-    public string PlatformSwitch()
-    {
-        switch (Application.platform.ToString())
-        {
-            case "WindowsEditor":
-            case "WindowsPlayer":
-                return "standalonewindows";
-            case "OSXPlayer":
-            case "OSXEditor":
-                return "standaloneosx";
-            case "IPhonePlayer":
-                return "ios";
-            default:
-                return Application.platform.ToString().ToLower();
-        }
-    }
+    /// <summary>The platform folder of the bundles in storage (DownloadAsset names it).</summary>
+    public string PlatformSwitch() => DownloadAsset.Instance.PlatformSwitch();
     #endregion
 }

@@ -247,7 +247,7 @@ public class DownloadAsset : MonoBehaviour
         _successCallback();
     }
 
-    string PlatformSwitch()
+    public string PlatformSwitch()
     {
         switch (Application.platform.ToString())
         {

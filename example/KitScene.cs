@@ -199,7 +199,7 @@ namespace Example
             Ui.Btn("Add Tag", group.transform, () =>
             {
                 _kit.AddStageTransformTag(group);
-                _kit.PopulateTagScrollList(tags, tag.text);
+                _kit.PopulateTagScrollList(tags, "Location");
             });
             return menu;
         }

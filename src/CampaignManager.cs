@@ -1051,6 +1051,10 @@ public class CampaignManager : MonoBehaviour
 
             SetButtonsActive(false);
         }
+        else
+        {
+            LoadViewableStateToEdit(m_currentEditedStage);
+        }
         
         // repopulate all options
         PopulateViewableOptions(viewableStageScrollRect);
@@ -1379,11 +1383,11 @@ public class CampaignManager : MonoBehaviour
 
         foreach (var tag in m_currStageTransform.tags)
         {
-            if (tag.TagValue == _dictValue)
+            if (tag.TagType == _dictValue)
             {
                 var tempButton = Instantiate(creationKitButton, _scrollRect.content).GetComponent<UnityEngine.UI.Button>();
 
-                tempButton.GetComponentInChildren<Text>().text = tag.TagType;
+                tempButton.GetComponentInChildren<Text>().text = tag.TagValue;
 
                 tempButton.onClick.AddListener((() => { m_currStageTransform.tags.Remove(tag); }));
                 tempButton.onClick.AddListener((() => { PopulateTagScrollList(_scrollRect, _dictValue); }));
@@ -2099,7 +2103,7 @@ public class CampaignManager : MonoBehaviour
 
             if (currentCampaign != null)
             {
-                if (campaign.timeCreated == currentCampaign.timeCreated)
+                if (campaign.timeCreated != 0 && campaign.timeCreated == currentCampaign.timeCreated)
                 {
                     currentCampaign = campaign;
                 }

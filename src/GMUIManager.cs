@@ -467,6 +467,7 @@ public class GMUIManager : UIController
             gMUI.SetActive(false);
             Screen.orientation = ScreenOrientation.Portrait;
             AppManager.Instance.objectPooler.ReturnToPool(m_prefabToLoad, currSelectedPrefab);
+            currSelectedPrefab = null;
         }
         else
         {

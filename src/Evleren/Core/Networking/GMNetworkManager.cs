@@ -191,6 +191,7 @@ namespace Evleren.Core.Networking
 				stateRotation = _toSend.stateRotation
 			};
 
+			_toSend.markerId = _markerID;
 			foreach (var playerData in m_dataSentToPlayers.Values)
 			{
 				if (!playerData.recievedStageData.Contains(_toSend))

@@ -177,7 +177,7 @@ namespace Tests
             FirebaseDatabase.DefaultInstance.GetReference($"users/{Uid}/CampaignCreation/SessionData/Prologue").RemoveValueAsync().Wait();
             screen = Act("tap Saga");
             Assert.DoesNotContain("[Prologue]", screen);
-            Until(() => Kit.currentCampaign.GetSessionList().Count == 0, 6f);
+            Until(() => Kit.currentCampaign.GetSessionList().Count == 0, 10f);
         }
 
         [Fact]

@@ -381,7 +381,7 @@ namespace Evleren.Core.Networking
         {
             Debug.Log("[CLIENT] > Sent Message to Host");
             ArdentMessageData _messageData = new ArdentMessageData();
-            // The message goes out as bytes under the same SendMessage type that
+            // The message goes out as bytes under the same ArdentMessageData type that
             // ClientOnArdentMessageData reads when the host replies.
             _messageData.ardentMessage = _ardentMessage.ToByteArray();
             netClient.Send((short)NetworkSendCodes.ArdentMessageData, _messageData);

@@ -172,6 +172,14 @@ namespace Tests
             Assert.False(SceneManager.GetSceneByName("GMControl").isLoaded || GMNetworkManager.Instance.isInGame);
             Assert.Empty(AssetBundleHandler.Instance.loadedAssetBundles);
             Assert.Contains("MainMenu:", Act("screen"));
+
+            // A second game in the same run ends in the menu too.
+            Act("tap GM", "tap " + SessionName, "tap Host Session");
+            Until(() => GMNetworkManager.Instance.isBroadcasting);
+            Act("tap Start Game");
+            Until(() => SceneManager.GetSceneByName("GMControl").isLoaded);
+            Act("tap Stop");
+            Until(() => SceneManager.GetSceneByName("MobileMenu").isLoaded);
         }
 
         [Fact]

@@ -76,6 +76,7 @@ namespace Evleren.Core.Networking
 		public void Host(int _maxClients)
 		{
 			connClients.Clear();
+			isLoadingMenu = false;
             maxClients = _maxClients;
 
             // Register the send/recieve calls  

@@ -63,11 +63,8 @@ namespace Example
 
             Ui.Btn("Send To All", ui, () => gm.SendUpdatePacket());
             Ui.Btn("State Info", ui, () => gm.DisplayStateText(stateText));
-            gm.tagFilterScroll = Ui.Scroll("TagFilters", ui);
-            gm.tagFilterScroll.content.gameObject.AddComponent<SetContentSize>();
-            ScrollRect party = Ui.Scroll("Party", ui);
-            gm.partyInfoHolder = party.content.gameObject;
-            gm.partyInfoHolder.AddComponent<SetContentSize>();
+            gm.tagFilterScroll = Ui.SizedScroll("TagFilters", ui);
+            gm.partyInfoHolder = Ui.SizedScroll("Party", ui).content.gameObject;
 
             // One reveal-state chooser per player.
             CreatePlayerButtons players = Ui.Make<CreatePlayerButtons>("PlayerReveals", ui);
@@ -76,8 +73,7 @@ namespace Example
             {
                 PlayerVisibilityHolder holder = _h.AddComponent<PlayerVisibilityHolder>();
                 holder.displayText = Ui.Label("PlayerLabel", _h.transform);
-                holder.scrollContent = Ui.Scroll("RevealScroll", _h.transform);
-                holder.scrollContent.content.gameObject.AddComponent<SetContentSize>();
+                holder.scrollContent = Ui.SizedScroll("RevealScroll", _h.transform);
                 holder.drop = Ui.Drop("PlayerRevealStates", holder.scrollContent.content);
                 Ui.Btn("Send Reveal", _h.transform, holder.SendUpdatePacket);
             });

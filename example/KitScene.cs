@@ -45,7 +45,7 @@ namespace Example
             // Always shown once a campaign is picked: its sessions and the ways to the other menus.
             GameObject main = kit.creationKitMain = kit.mainParentMenu = Ui.Panel("KitMain", root);
             Ui.Label("SessionsTitle", main.transform, "Sessions:");
-            kit.sessionScrollRect = Scroll("SessionList", main.transform);
+            kit.sessionScrollRect = Ui.SizedScroll("SessionList", main.transform);
             Ui.Btn("Edit Campaign", main.transform, kit.CheckBeforeEditCampaign);
             Ui.Btn("Manage Encounters", main.transform, kit.CheckBeforeManageEncounters);
             Ui.Btn("Campaigns", main.transform, kit.CheckBeforeCampaignSelect);
@@ -55,7 +55,7 @@ namespace Example
             Ui.Label("Title", select.transform, "Choose a campaign, or name a new one:");
             kit.newCampaignName = Ui.Field("NewCampaignName", select.transform);
             kit.newCampaignDescription = Ui.Field("NewCampaignDescription", select.transform);
-            kit.campaignScrollRect = Scroll("CampaignList", select.transform);
+            kit.campaignScrollRect = Ui.SizedScroll("CampaignList", select.transform);
 
             GameObject campaign = kit.editCampaignMenu = Ui.Panel("EditCampaign", root, false);
             kit.editCampaignName = Ui.Field("EditCampaignName", campaign.transform);
@@ -67,7 +67,7 @@ namespace Example
             GameObject create = kit.createSessionMenu = Ui.Panel("CreateSession", root, false);
             kit.newSessionName = Ui.Field("NewSessionName", create.transform);
             kit.newSessionDescription = Ui.Field("NewSessionDescription", create.transform);
-            kit.newSessionScrollRect = Scroll("NewSessionEncounters", create.transform);
+            kit.newSessionScrollRect = Ui.SizedScroll("NewSessionEncounters", create.transform);
 
             kit.editSessionMenu = SessionMenu(kit, root);
             kit.manageEncounterMenu = EncounterMenus(kit, root);
@@ -107,7 +107,7 @@ namespace Example
             EncounterDragDrop drag = Ui.Make<EncounterDragDrop>("EncounterDragDrop", _root);
             drag.campaignManager = _kit;
             Ui.Label("EncountersTitle", t, "Drag an encounter onto the markers:");
-            _kit.editSessionScrollRect = Scroll("SessionEncounters", t);
+            _kit.editSessionScrollRect = Ui.SizedScroll("SessionEncounters", t);
             ReorderableList from = _kit.editSessionScrollRect.gameObject.AddComponent<ReorderableList>();
             from.Content = _kit.editSessionScrollRect.content;
             from.CloneDraggedObject = true;
@@ -126,10 +126,10 @@ namespace Example
             drag.imageTargetPrefab = Ui.Template("ImageTarget", _b => _b.AddComponent<Button>().image = _b.AddComponent<Image>());
             GameObject sets = Ui.Panel("DataSetPicker", t, false);
             Ui.Label("Title", sets.transform, "Choose a marker set:");
-            drag.dataSetList = Scroll("DataSetList", sets.transform);
+            drag.dataSetList = Ui.SizedScroll("DataSetList", sets.transform);
             GameObject targets = Ui.Panel("ImageTargetPicker", t, false);
             Ui.Label("Title", targets.transform, "Choose a marker:");
-            drag.imageTargetList = Scroll("ImageTargetList", targets.transform);
+            drag.imageTargetList = Ui.SizedScroll("ImageTargetList", targets.transform);
             return menu;
         }
 
@@ -138,14 +138,14 @@ namespace Example
         {
             GameObject menu = Ui.Panel("ManageEncounters", _root, false);
             GameObject saved = _kit.savedEncountersMenu = Ui.Panel("SavedEncounters", menu.transform);
-            _kit.encounterDisplayScroll = Scroll("EncounterList", saved.transform);
-            _kit.encounterDetails = Ui.Label("EncounterDetails", Scroll("EncounterDetailsScroll", saved.transform).content);
+            _kit.encounterDisplayScroll = Ui.SizedScroll("EncounterList", saved.transform);
+            _kit.encounterDetails = Ui.Label("EncounterDetails", Ui.SizedScroll("EncounterDetailsScroll", saved.transform).content);
             GameObject asset = _kit.selectAssetMenu = Ui.Panel("SelectAsset", menu.transform, false);
             Ui.Label("Title", asset.transform, "Choose a stage bundle:");
-            _kit.assetScrollRect = Scroll("AssetList", asset.transform);
+            _kit.assetScrollRect = Ui.SizedScroll("AssetList", asset.transform);
             GameObject prefab = _kit.selectPrefabMenu = Ui.Panel("SelectPrefab", menu.transform, false);
             Ui.Label("Title", prefab.transform, "Choose a stage:");
-            _kit.prefabScrollRect = Scroll("PrefabList", prefab.transform);
+            _kit.prefabScrollRect = Ui.SizedScroll("PrefabList", prefab.transform);
             _kit.ScanMenu = Ui.Panel("ScanMenu", menu.transform, false);
 
             GameObject edit = _kit.editEncounterMenu = Ui.Panel("EditEncounter", menu.transform, false);
@@ -176,12 +176,12 @@ namespace Example
                 }
             }
             Ui.Label("StatesTitle", t, "States:");
-            _kit.viewableStateContents = Scroll("SavedStates", t);
+            _kit.viewableStateContents = Ui.SizedScroll("SavedStates", t);
             Ui.Label("StageTitle", t, "Shows:");
-            _kit.viewableStageScrollRect = Scroll("StateObjects", t);
+            _kit.viewableStageScrollRect = Ui.SizedScroll("StateObjects", t);
             _kit.viewableStageScrollRect.content.gameObject.AddComponent<ExtensionsToggleGroup>();
             Ui.Label("InteractablesTitle", t, "Interactables:");
-            _kit.interactableScrollRect = Scroll("Interactables", t);
+            _kit.interactableScrollRect = Ui.SizedScroll("Interactables", t);
             InputField name = _kit.stateNameField = Ui.Field("StateName", t);
             InputField info = _kit.stateInfoField = Ui.Field("StateInfo", t);
             info.onValueChanged.AddListener(_s => _kit.SetCurrentStageDataText(info));
@@ -190,7 +190,7 @@ namespace Example
             _kit.showModelButton = Ui.Btn("Show Model", t, _kit.UpdateModelViewer);
             _kit.deleteStateButton = Ui.Btn("Delete State", t, _kit.RemoveViewableState);
             Ui.Label("TagsTitle", t, "State tags:");
-            _kit.tagFilterScroll = Scroll("StateTags", t);
+            _kit.tagFilterScroll = Ui.SizedScroll("StateTags", t);
 
             // A stage tag group: its name less "Edit" is the tag type (AddStageTransformTag).
             GameObject group = Ui.Panel("LocationEdit", t);
@@ -202,14 +202,6 @@ namespace Example
                 _kit.PopulateTagScrollList(tags, "Location");
             });
             return menu;
-        }
-
-        /// <summary>A scroll list whose content fits its size to its children.</summary>
-        static ScrollRect Scroll(string _name, Transform _parent)
-        {
-            ScrollRect s = Ui.Scroll(_name, _parent);
-            s.content.gameObject.AddComponent<SetContentSize>();
-            return s;
         }
 
         static ColorBlock Colors(Color _normal)

@@ -88,11 +88,11 @@ namespace Example
                 new PlayerCharacter { characterName = "Nyx", prefabName = "rogue", assetBundleName = "scoundrels" }
             };
             Ui.Label("CharactersTitle", _main, "Your characters:");
-            creator.availableCharactersScrollRect = SizedScroll("CharacterList", _main);
+            creator.availableCharactersScrollRect = Ui.SizedScroll("CharacterList", _main);
             Ui.Btn("Create Character", _main, creator.OpenCharacterCreatorWindow);
             GameObject window = creator.characterCreatorWindow = Ui.Panel("CharacterCreator", _main, false);
             Ui.Label("Title", window.transform, "Choose a class and a name");
-            creator.characterModelsScrollRect = SizedScroll("ClassList", window.transform);
+            creator.characterModelsScrollRect = Ui.SizedScroll("ClassList", window.transform);
             creator.givenCharName = Ui.Field("CharacterName", window.transform);
             Ui.Btn("Create", window.transform, creator.FinaliseCreation);
             Ui.Btn("Cancel", window.transform, creator.CloseCharCreateWindow);
@@ -112,7 +112,7 @@ namespace Example
         static DatabaseEvents Lobbies(MenuUIController _menu, Transform _lobby, Transform _joined, Transform _sessions)
         {
             Ui.Label("Title", _lobby, "Games nearby:");
-            SizedScroll("HostList", _lobby).content.gameObject.tag = "HostBtnList";
+            Ui.SizedScroll("HostList", _lobby).content.gameObject.tag = "HostBtnList";
             Ui.Btn("Back", _lobby, () => _menu.EnableMenuElement(0));
 
             Ui.Label("Title", _joined, "Joined. Waiting for the Game Master to start the session.");
@@ -124,7 +124,7 @@ namespace Example
 
             DatabaseEvents events = _sessions.gameObject.AddComponent<DatabaseEvents>();
             Ui.Label("Title", _sessions, "Your sessions:");
-            events.content = SizedScroll("SessionList", _sessions).content;
+            events.content = Ui.SizedScroll("SessionList", _sessions).content;
             events.listButton = Ui.ButtonTemplate("Session");
             events.normal = new Color(1f, 1f, 1f);
             events.selected = new Color(1f, 0.8f, 0.2f);
@@ -141,7 +141,7 @@ namespace Example
             }).gameObject;
             events.chooseSessionButton.SetActive(false);
             Ui.Label("Title", gmLobby.transform, "Players in your lobby:");
-            SizedScroll("PlayerList", gmLobby.transform).content.gameObject.tag = "PlayerInfoList";
+            Ui.SizedScroll("PlayerList", gmLobby.transform).content.gameObject.tag = "PlayerInfoList";
             Ui.Btn("Start Game", gmLobby.transform, _menu.StartGame);
             Ui.Btn("Back", _sessions, () =>
             {
@@ -156,14 +156,6 @@ namespace Example
                 _menu.EnableMenuElement(0);
             });
             return events;
-        }
-
-        /// <summary>A scroll list whose content fits its size to its children.</summary>
-        static ScrollRect SizedScroll(string _name, Transform _parent)
-        {
-            ScrollRect s = Ui.Scroll(_name, _parent);
-            s.content.gameObject.AddComponent<SetContentSize>();
-            return s;
         }
     }
 }

@@ -46,9 +46,7 @@ namespace Example
         /// <summary>The AR view's state list and state text (UIController's part), shared with the GM's AR view.</summary>
         public static void FillArView(UIController _ui, Transform _parent)
         {
-            ScrollRect states = Ui.Scroll("ARStates", _parent);
-            states.content.gameObject.AddComponent<SetContentSize>();
-            _ui.viewStateList = states.content;
+            _ui.viewStateList = Ui.SizedScroll("ARStates", _parent).content;
             _ui.viewStateButtonPrefab = Ui.ButtonTemplate("State");
             _ui.stateInfoText = Ui.Label("ARStateInfo", _parent);
             _ui.stateInfoText.gameObject.SetActive(false);

@@ -79,6 +79,14 @@ namespace Example
             return s;
         }
 
+        /// <summary>A scroll list whose content fits its size to its children.</summary>
+        public static ScrollRect SizedScroll(string _name, Transform _parent)
+        {
+            ScrollRect s = Scroll(_name, _parent);
+            s.content.gameObject.AddComponent<SetContentSize>();
+            return s;
+        }
+
         /// <summary>A prefab template (outside the world, no messages) that Instantiate copies.</summary>
         public static GameObject Template(string _name, Action<GameObject> _fill = null)
         {

@@ -52,8 +52,8 @@ namespace Firebase.Storage
                 {
                     throw new StorageException(StorageException.ErrorUnknown, "Local file not found: " + source);
                 }
-                long size = Copy(source, LocalFile, (_done, _total) => _progress?.Report(new UploadState(_done, _total)), _token);
-                return new StorageMetadata(m_path, size);
+                Copy(source, LocalFile, (_done, _total) => _progress?.Report(new UploadState(_done, _total)), _token);
+                return new StorageMetadata();
             }, _token);
         }
 
@@ -104,17 +104,16 @@ namespace Firebase.Storage
         }
 
         /// <summary>Copies in four steps, reporting each, through a temporary file.</summary>
-        static long Copy(string _from, string _to, Action<long, long> _report, CancellationToken _token)
+        static void Copy(string _from, string _to, Action<long, long> _report, CancellationToken _token)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_to)));
             string temp = _to + "." + Guid.NewGuid().ToString("N") + ".part";
             try
             {
-                long total;
                 using (FileStream input = File.OpenRead(_from))
                 using (FileStream output = File.Create(temp))
                 {
-                    total = input.Length;
+                    long total = input.Length;
                     var buffer = new byte[Math.Clamp((total + 3) / 4, 1, 1 << 20)];
                     long done = 0;
                     _report(0, total);
@@ -127,7 +126,6 @@ namespace Firebase.Storage
                     }
                 }
                 File.Move(temp, _to, true);
-                return total;
             }
             finally
             {
@@ -143,20 +141,9 @@ namespace Firebase.Storage
     {
     }
 
-    /// <summary>Metadata of a stored object.</summary>
+    /// <summary>Metadata of a stored object (the app reads none of it).</summary>
     public sealed class StorageMetadata
     {
-        internal StorageMetadata(string _path, long _size)
-        {
-            Path = _path;
-            SizeBytes = _size;
-        }
-
-        /// <summary>Path in the bucket.</summary>
-        public string Path { get; }
-
-        /// <summary>Size in bytes.</summary>
-        public long SizeBytes { get; }
     }
 
     /// <summary>Progress of a transfer.</summary>

@@ -18,12 +18,12 @@ namespace GoogleSheets
         /// <summary>Base URL while running ("http://127.0.0.1:port"), else null.</summary>
         public static string BaseUrl { get; private set; }
 
-        /// <summary>Starts serving a folder (port 0 picks a free one) and returns the base URL.</summary>
-        public static string Start(string _folder, int _port = 0)
+        /// <summary>Starts serving a folder on a free port and returns the base URL.</summary>
+        public static string Start(string _folder)
         {
             Stop();
             s_folder = Path.GetFullPath(_folder);
-            var listener = new TcpListener(IPAddress.Loopback, _port);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             s_listener = listener;
             BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;

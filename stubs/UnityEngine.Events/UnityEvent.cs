@@ -16,12 +16,6 @@ namespace UnityEngine.Events
         /// <summary>The listeners, in the order added.</summary>
         protected readonly List<Delegate> m_listeners = new List<Delegate>();
 
-        /// <summary>Number of runtime listeners.</summary>
-        public int ListenerCount => m_listeners.Count;
-
-        /// <summary>Removes every runtime listener.</summary>
-        public void RemoveAllListeners() => m_listeners.Clear();
-
         /// <summary>Takes another event's listeners, re-pointing each target through the map (used by Instantiate).</summary>
         internal void CopyListeners(UnityEventBase _src, Func<object, object> _map)
         {
@@ -55,8 +49,6 @@ namespace UnityEngine.Events
     {
         /// <summary>Adds a listener.</summary>
         public void AddListener(UnityAction _call) => m_listeners.Add(_call);
-        /// <summary>Removes a listener.</summary>
-        public void RemoveListener(UnityAction _call) => m_listeners.Remove(_call);
         /// <summary>Calls the listeners.</summary>
         public void Invoke() => Raise(_d => ((UnityAction)_d)());
     }
@@ -67,8 +59,6 @@ namespace UnityEngine.Events
     {
         /// <summary>Adds a listener.</summary>
         public void AddListener(UnityAction<T0> _call) => m_listeners.Add(_call);
-        /// <summary>Removes a listener.</summary>
-        public void RemoveListener(UnityAction<T0> _call) => m_listeners.Remove(_call);
         /// <summary>Calls the listeners.</summary>
         public void Invoke(T0 _arg) => Raise(_d => ((UnityAction<T0>)_d)(_arg));
     }

@@ -311,7 +311,7 @@ namespace UnityEngine.Networking
         }
 
         /// <summary>Shuts down every client.</summary>
-        public static void ShutdownAll()
+        internal static void ShutdownAll()
         {
             foreach (NetworkClient _client in s_clients.ToArray())
             {

@@ -23,21 +23,8 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(SceneData _data) { m_data = _data; }
 
-        /// <summary>The scene's name.</summary>
-        public string name => m_data?.name;
-        /// <summary>The scene's build index (-1 when invalid).</summary>
-        public int buildIndex => m_data?.buildIndex ?? -1;
         /// <summary>Whether the scene is loaded.</summary>
         public bool isLoaded => m_data != null && m_data.loaded;
-        /// <summary>Whether the handle names a scene.</summary>
-        public bool IsValid() => m_data != null;
-
-        /// <summary>The scene's live root objects.</summary>
-        public GameObject[] GetRootGameObjects()
-        {
-            SceneData d = m_data;
-            return Engine.LiveObjects().Where(_g => _g.transform.parent == null && _g.m_scene == d && d != null).ToArray();
-        }
     }
 
     /// <summary>Loads and unloads scenes whose content the host registers by build index and name.</summary>
@@ -61,9 +48,6 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount => s_scenes.Count;
 
         internal static SceneData ActiveData => s_active;
-
-        /// <summary>The scene new objects go to.</summary>
-        public static Scene GetActiveScene() => new Scene(s_active);
 
         /// <summary>A loaded scene by name (invalid when not loaded).</summary>
         public static Scene GetSceneByName(string _name) => new Scene(s_scenes.FirstOrDefault(_s => _s.name == _name));
@@ -142,7 +126,7 @@ namespace UnityEngine.SceneManagement
             {
                 return;
             }
-            foreach (GameObject g in new Scene(_d).GetRootGameObjects())
+            foreach (GameObject g in Engine.LiveObjects().Where(_g => _g.transform.parent == null && _g.m_scene == _d))
             {
                 Engine.DestroyNow(g);
             }

@@ -17,12 +17,8 @@ namespace UnityEngine.UI.Extensions
         {
             /// <summary>The dragged object (a clone when the list clones) and the item the drag started on.</summary>
             public GameObject DroppedObject, SourceObject;
-            /// <summary>Lists the drag started in and ended in (ToList null when cancelled).</summary>
-            public ReorderableList FromList, ToList;
-            /// <summary>Indexes in those lists (ToIndex -1 when cancelled).</summary>
-            public int FromIndex, ToIndex;
-            /// <summary>Whether DroppedObject is a clone.</summary>
-            public bool IsAClone;
+            /// <summary>The list the drag ended in (null when cancelled).</summary>
+            public ReorderableList ToList;
         }
 
         /// <summary>Event type of the drag events.</summary>
@@ -38,10 +34,6 @@ namespace UnityEngine.UI.Extensions
         /// <summary>Whether items can be dropped onto this list.</summary>
         public bool IsDropable = true;
 
-        /// <summary>Raised by the source list when an item is picked up.</summary>
-        public ReorderableListHandler OnElementGrabbed = new ReorderableListHandler();
-        /// <summary>Raised by the source list when the dragged object lands in a list.</summary>
-        public ReorderableListHandler OnElementDropped = new ReorderableListHandler();
         /// <summary>Raised by the target list when an object from another list lands in it.</summary>
         public ReorderableListHandler OnElementAdded = new ReorderableListHandler();
         /// <summary>Raised by the source list when the drag ends outside any list that accepts it.</summary>
@@ -63,13 +55,8 @@ namespace UnityEngine.UI.Extensions
             var args = new ReorderableListEventStruct
             {
                 SourceObject = _item,
-                FromList = this,
-                FromIndex = _item.transform.GetSiblingIndex(),
-                IsAClone = CloneDraggedObject,
-                ToIndex = -1
+                DroppedObject = CloneDraggedObject ? Instantiate(_item, Content) : _item
             };
-            args.DroppedObject = CloneDraggedObject ? Instantiate(_item, Content) : _item;
-            OnElementGrabbed.Invoke(args);
 
             if (_target == null || !_target.IsDropable || args.DroppedObject == null)
             {
@@ -83,12 +70,10 @@ namespace UnityEngine.UI.Extensions
 
             args.DroppedObject.transform.SetParent(_target.Content, false);
             args.ToList = _target;
-            args.ToIndex = args.DroppedObject.transform.GetSiblingIndex();
             if (_target != this)
             {
                 _target.OnElementAdded.Invoke(args);
             }
-            OnElementDropped.Invoke(args);
             return true;
         }
     }
@@ -131,11 +116,11 @@ namespace UnityEngine.UI.Extensions
 
         /// <summary>
         /// Sets the state; _sendCallback decides whether onValueChanged (here and on the group's toggles
-        /// switched off) fires. In a group without allowSwitchOff the last toggle on stays on.
+        /// switched off) fires. In a group the last toggle on stays on.
         /// </summary>
         public void Set(bool _value, bool _sendCallback = true)
         {
-            if (m_isOn == _value || (!_value && m_group != null && !m_group.allowSwitchOff && !m_group.AnyOtherOn(this)))
+            if (m_isOn == _value || (!_value && m_group != null && !m_group.AnyOtherOn(this)))
             {
                 return;
             }
@@ -158,9 +143,6 @@ namespace UnityEngine.UI.Extensions
     /// <summary>Keeps at most one of its toggles on.</summary>
     public class ExtensionsToggleGroup : UIBehaviour
     {
-        /// <summary>Whether the toggle that is on may be switched off, leaving none on.</summary>
-        public bool allowSwitchOff;
-
         [NonSerialized] private readonly List<ExtensionsToggle> m_toggles = new List<ExtensionsToggle>();
 
         internal void Register(ExtensionsToggle _toggle)
@@ -176,7 +158,7 @@ namespace UnityEngine.UI.Extensions
         internal bool AnyOtherOn(ExtensionsToggle _toggle) => m_toggles.Exists(_t => _t != _toggle && _t != null && _t.IsOn);
 
         /// <summary>Switches every other toggle of the group off.</summary>
-        public void NotifyToggleOn(ExtensionsToggle _toggle, bool _sendCallback = true)
+        internal void NotifyToggleOn(ExtensionsToggle _toggle, bool _sendCallback)
         {
             foreach (ExtensionsToggle t in m_toggles.ToArray())
             {

@@ -63,14 +63,13 @@ namespace UnityEngine.UI
         /// <summary>State colours.</summary>
         public ColorBlock colors;
 
-        /// <summary>The graphic tinted by the states.</summary>
-        public Graphic targetGraphic;
+        Image m_image;
 
-        /// <summary>The target graphic as an Image (Unity falls back to the Image beside it).</summary>
+        /// <summary>The graphic tinted by the states (Unity falls back to the Image beside it).</summary>
         public Image image
         {
-            get => targetGraphic as Image ?? GetComponent<Image>();
-            set => targetGraphic = value;
+            get => m_image ?? GetComponent<Image>();
+            set => m_image = value;
         }
 
         /// <summary>True when interactable, enabled and in an active hierarchy (a tap would reach it).</summary>

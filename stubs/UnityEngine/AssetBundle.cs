@@ -58,19 +58,15 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The bundles loaded and not unloaded.</summary>
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles()
-        {
-            lock (s_loaded)
-            {
-                return s_loaded.ToArray();
-            }
-        }
-
         /// <summary>Unloads every bundle.</summary>
         public static void UnloadAllAssetBundles(bool _unloadAllObjects)
         {
-            foreach (AssetBundle b in GetAllLoadedAssetBundles())
+            AssetBundle[] all;
+            lock (s_loaded)
+            {
+                all = s_loaded.ToArray();
+            }
+            foreach (AssetBundle b in all)
             {
                 b.Unload(_unloadAllObjects);
             }

@@ -76,7 +76,7 @@ namespace UnityEngine
 
         #region Frame loop
 
-        /// <summary>Runs one frame: scene loads, posted actions, Start, FixedUpdate, Update, invokes, coroutines, LateUpdate, end of frame, destruction.</summary>
+        /// <summary>Runs one frame: scene loads, posted actions, Start, FixedUpdate, Update, invokes, coroutines, end of frame, destruction.</summary>
         public static void Tick()
         {
             lock (Gate)
@@ -117,7 +117,6 @@ namespace UnityEngine
                     }
                 }
                 Resume(0);
-                Send("LateUpdate");
                 Resume(2);
                 var destroys = s_destroys.Where(_d => _d.at <= Time.time).ToList();
                 s_destroys.RemoveAll(_d => _d.at <= Time.time);
@@ -189,14 +188,7 @@ namespace UnityEngine
         {
             lock (Gate)
             {
-                if (_method == null)
-                {
-                    s_invokes.RemoveAll(_i => _i.mb == (object)_mb);
-                }
-                else
-                {
-                    s_invokes.Add((_mb, _method, Time.time + _delay));
-                }
+                s_invokes.Add((_mb, _method, Time.time + _delay));
             }
         }
 
@@ -462,7 +454,7 @@ namespace UnityEngine
         #region Cloning
 
         /// <summary>Clones a GameObject (or a component's GameObject) with its hierarchy; references inside are re-pointed to the clones.</summary>
-        internal static Object Clone(Object _original, Transform _parent, bool _hasParent)
+        internal static Object Clone(Object _original, Transform _parent)
         {
             if (_original == null)
             {
@@ -602,19 +594,17 @@ namespace UnityEngine
     /// <summary>Frame time.</summary>
     public static class Time
     {
-        /// <summary>Scaled seconds since the start of the world.</summary>
+        /// <summary>Seconds since the start of the world.</summary>
         public static float time { get; private set; }
-        /// <summary>Scaled seconds of the last frame.</summary>
+        /// <summary>Seconds of the last frame.</summary>
         public static float deltaTime { get; private set; }
         /// <summary>Number of frames run.</summary>
         public static int frameCount { get; private set; }
-        /// <summary>Speed of time (tests may raise it so waits pass sooner).</summary>
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float _dt)
         {
             frameCount++;
-            deltaTime = _dt * timeScale;
+            deltaTime = _dt;
             time += deltaTime;
         }
 

@@ -36,9 +36,6 @@ namespace UnityEngine
         /// <summary>A blank image of a size.</summary>
         public Texture2D(int _width, int _height) { Resize(_width, _height); }
 
-        /// <summary>Sets a pixel.</summary>
-        public void SetPixel(int _x, int _y, Color _c) => m_pixels[_y * width + _x] = _c;
-
         /// <summary>Copies pixels from RenderTexture.active into this image at (x, y).</summary>
         public void ReadPixels(Rect _source, int _destX, int _destY)
         {
@@ -50,7 +47,7 @@ namespace UnityEngine
                     int dx = _destX + x, dy = _destY + y;
                     if (dx < width && dy < height)
                     {
-                        SetPixel(dx, dy, src.GetPixel((int)_source.x + x, (int)_source.y + y));
+                        m_pixels[dy * width + dx] = src.GetPixel((int)_source.x + x, (int)_source.y + y);
                     }
                 }
             }
@@ -129,8 +126,6 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         /// <summary>Drawing order.</summary>
         public float depth { get; set; }
-        /// <summary>Clear colour.</summary>
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
 
         /// <summary>Draws the placeholder picture into targetTexture: the square spans a third of the width at 60 degrees, growing as the view narrows (at most 95%).</summary>
         public void Render()
@@ -142,13 +137,13 @@ namespace UnityEngine
             }
             double half = Math.Tan(Math.Clamp(fieldOfView, 1, 179) * Mathf.Deg2Rad / 2);
             float frac = (float)Math.Min(0.95, Math.Tan(30 * Mathf.Deg2Rad) / 3 / half);
-            Color model = new Color(0.5f, 0.5f, 0.5f, 1f);
+            Color model = new Color(0.5f, 0.5f, 0.5f, 1f), background = new Color(0.19f, 0.3f, 0.47f, 0f);
             for (int y = 0; y < t.height; y++)
             {
                 for (int x = 0; x < t.width; x++)
                 {
                     bool inside = Math.Abs(x + 0.5f - t.width / 2f) < frac * t.width / 2 && Math.Abs(y + 0.5f - t.height / 2f) < frac * t.height / 2;
-                    t.m_pixels[y * t.width + x] = inside ? model : backgroundColor;
+                    t.m_pixels[y * t.width + x] = inside ? model : background;
                 }
             }
         }

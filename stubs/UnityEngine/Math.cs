@@ -158,12 +158,6 @@ namespace UnityEngine
         public static int Clamp(int _v, int _min, int _max) => _v < _min ? _min : _v > _max ? _max : _v;
     }
 
-    /// <summary>Random numbers.</summary>
-    public static class Random
-    {
-        /// <summary>A float in [min, max].</summary>
-        public static float Range(float _min, float _max) => _min + (float)System.Random.Shared.NextDouble() * (_max - _min);
-        /// <summary>An int in [min, max).</summary>
-        public static int Range(int _min, int _max) => _max <= _min ? _min : System.Random.Shared.Next(_min, _max);
-    }
+    /// <summary>Random numbers (the app only names the class in a using alias).</summary>
+    public static class Random { }
 }

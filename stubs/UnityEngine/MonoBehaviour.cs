@@ -83,9 +83,6 @@ namespace UnityEngine
 
         /// <summary>Calls a method by name after a delay in seconds.</summary>
         public void Invoke(string _methodName, float _time) => Engine.AddInvoke(this, _methodName, _time);
-
-        /// <summary>Cancels every pending Invoke of this behaviour.</summary>
-        public void CancelInvoke() => Engine.AddInvoke(this, null, 0);
     }
 
     #endregion
@@ -113,7 +110,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Resumes after a number of (scaled) seconds.</summary>
+    /// <summary>Resumes after a number of seconds.</summary>
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_seconds;

@@ -55,17 +55,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Clones an object (a GameObject with its hierarchy, or a component's GameObject) at the root.</summary>
-        public static T Instantiate<T>(T _original) where T : Object => (T)Engine.Clone(_original, null, false);
-
-        /// <summary>Clones an object under a parent.</summary>
-        public static T Instantiate<T>(T _original, Transform _parent) where T : Object => (T)Engine.Clone(_original, _parent, true);
-
-        /// <summary>Clones an object under a parent.</summary>
-        public static Object Instantiate(Object _original, Transform _parent) => Engine.Clone(_original, _parent, true);
-
-        /// <summary>Clones an object at the root.</summary>
-        public static Object Instantiate(Object _original) => Engine.Clone(_original, null, false);
+        /// <summary>Clones an object (a GameObject with its hierarchy, or a component's GameObject) under a parent or at the root.</summary>
+        public static T Instantiate<T>(T _original, Transform _parent = null) where T : Object => (T)Engine.Clone(_original, _parent);
     }
 
     #endregion
@@ -101,8 +92,6 @@ namespace UnityEngine
 
         /// <summary>Owner's component of a type.</summary>
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        /// <summary>Owner's component of a type.</summary>
-        public Component GetComponent(Type _type) => m_gameObject.GetComponent(_type);
         /// <summary>Owner's components of a type.</summary>
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         /// <summary>Component in the owner or its children.</summary>
@@ -186,9 +175,6 @@ namespace UnityEngine
 
         /// <summary>Active itself and all its parents.</summary>
         public bool activeInHierarchy => m_active && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-
-        /// <summary>The scene the object's root belongs to.</summary>
-        public SceneManagement.Scene scene => new SceneManagement.Scene(m_transform.root.gameObject.m_scene);
 
         /// <summary>Activates or deactivates the object (OnEnable/OnDisable, Awake on first activation).</summary>
         public void SetActive(bool _value)
@@ -387,9 +373,6 @@ namespace UnityEngine
                 Engine.Sync(gameObject);
             }
         }
-
-        /// <summary>Index among the parent's children.</summary>
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
     }
 
     /// <summary>A transform of the UI with a size.</summary>

@@ -65,13 +65,7 @@ namespace UnityEngine
     }
 
     /// <summary>A finger on the screen.</summary>
-    public struct Touch
-    {
-        /// <summary>Finger id.</summary>
-        public int fingerId;
-        /// <summary>Screen position.</summary>
-        public Vector2 position;
-    }
+    public struct Touch { }
 
     /// <summary>Touch and axis input, set by the host.</summary>
     public static class Input
@@ -80,9 +74,6 @@ namespace UnityEngine
 
         /// <summary>Current touches (the host sets them).</summary>
         public static Touch[] touches { get; set; } = new Touch[0];
-
-        /// <summary>Number of touches.</summary>
-        public static int touchCount => touches.Length;
 
         /// <summary>An axis value ("Mouse X", "Mouse Y"...), 0 unless the host set it.</summary>
         public static float GetAxis(string _axis) => s_axes.TryGetValue(_axis, out float v) ? v : 0f;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using UnityEngine.Networking;
 
 namespace UnityEngine
 {
@@ -13,14 +12,11 @@ namespace UnityEngine
     internal sealed class Download
     {
         static readonly HttpClient s_http = new HttpClient();
-        volatile bool m_done;
         long m_read, m_total = -1;
 
         public byte[] bytes;
-        public string error;
-        public long status;
-        public bool done => m_done;
-        public float progress => m_done ? 1f : m_total > 0 ? (float)m_read / m_total : 0f;
+        public volatile bool done;
+        public float progress => done ? 1f : m_total > 0 ? (float)m_read / m_total : 0f;
 
         public Download(string _url, Action<Download> _onDone)
         {
@@ -34,14 +30,11 @@ namespace UnityEngine
                     {
                         src = File.OpenRead(uri.LocalPath);
                         m_total = src.Length;
-                        status = 200;
                     }
                     else
                     {
                         HttpResponseMessage resp = await s_http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
-                        status = (long)resp.StatusCode;
                         m_total = resp.Content.Headers.ContentLength ?? -1;
-                        error = resp.IsSuccessStatusCode ? null : $"HTTP/1.1 {status} {resp.ReasonPhrase}";
                         src = await resp.Content.ReadAsStreamAsync();
                     }
                     using (src)
@@ -55,12 +48,11 @@ namespace UnityEngine
                         bytes = ms.ToArray();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    error = e is FileNotFoundException || e is DirectoryNotFoundException ? "Cannot resolve destination host or file not found" : e.Message;
                     bytes = bytes ?? new byte[0];
                 }
-                m_done = true;
+                done = true;
                 _onDone?.Invoke(this);
             });
         }
@@ -75,11 +67,7 @@ namespace UnityEngine
         readonly Download m_download;
 
         /// <summary>Starts downloading the URL.</summary>
-        public WWW(string _url)
-        {
-            url = _url;
-            m_download = new Download(_url, null);
-        }
+        public WWW(string _url) { m_download = new Download(_url, null); }
 
         internal static string Redirect(string _url)
         {
@@ -96,20 +84,10 @@ namespace UnityEngine
             return _url;
         }
 
-        /// <summary>The requested URL.</summary>
-        public string url { get; }
-        /// <summary>Whether the download finished.</summary>
-        public bool isDone => m_download.done;
-        /// <summary>0..1.</summary>
-        public float progress => m_download.progress;
-        /// <summary>Error text, null on success.</summary>
-        public string error => isDone ? m_download.error : null;
-        /// <summary>The body (empty until done).</summary>
-        public byte[] bytes => isDone ? m_download.bytes : new byte[0];
-        /// <summary>The body as UTF-8 text.</summary>
-        public string text => Encoding.UTF8.GetString(bytes);
+        /// <summary>The body as UTF-8 text (empty until done).</summary>
+        public string text => m_download.done ? Encoding.UTF8.GetString(m_download.bytes) : "";
         /// <summary>Waits while the download runs.</summary>
-        public override bool keepWaiting => !isDone;
+        public override bool keepWaiting => !m_download.done;
 
         /// <summary>Releases the request.</summary>
         public void Dispose() { }
@@ -118,24 +96,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    /// <summary>The body of a finished request.</summary>
-    public class DownloadHandler
-    {
-        internal Download m_source;
-
-        /// <summary>Body bytes (empty until done).</summary>
-        public byte[] data => m_source != null && m_source.done ? m_source.bytes : new byte[0];
-        /// <summary>Body as UTF-8 text.</summary>
-        public string text => Encoding.UTF8.GetString(data);
-    }
-
-    /// <summary>The yieldable operation of a sent request.</summary>
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        /// <summary>The request.</summary>
-        public UnityWebRequest webRequest { get; internal set; }
-    }
-
     /// <summary>A web (or file://) request.</summary>
     public class UnityWebRequest : IDisposable
     {
@@ -146,21 +106,14 @@ namespace UnityEngine.Networking
 
         /// <summary>The URL.</summary>
         public string url { get; set; }
-        /// <summary>The response body.</summary>
-        public DownloadHandler downloadHandler { get; } = new DownloadHandler();
         /// <summary>0..1 of the body received.</summary>
         public float downloadProgress => m_download?.progress ?? 0f;
-        /// <summary>Whether it finished.</summary>
-        public bool isDone => m_download != null && m_download.done;
-        /// <summary>Error text, null on success.</summary>
-        public string error => isDone ? m_download.error : null;
 
         /// <summary>Starts the request; yield the result to wait for it.</summary>
-        public UnityWebRequestAsyncOperation SendWebRequest()
+        public AsyncOperation SendWebRequest()
         {
-            UnityWebRequestAsyncOperation op = new UnityWebRequestAsyncOperation { webRequest = this };
+            AsyncOperation op = new AsyncOperation();
             m_download = new Download(url, _d => op.Complete());
-            downloadHandler.m_source = m_download;
             return op;
         }
 

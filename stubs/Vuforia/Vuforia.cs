@@ -215,9 +215,6 @@ namespace Vuforia
             }
         }
 
-        /// <summary>Removes a handler.</summary>
-        public bool UnregisterTrackableEventHandler(ITrackableEventHandler _handler) => m_handlers.Remove(_handler);
-
         /// <summary>Brings the active trackables in line with the camera view; returns how many changed.</summary>
         internal static int Sync()
         {
@@ -401,9 +398,6 @@ namespace Vuforia
                 _handler.OnStateChanged(true);
             }
         }
-
-        /// <summary>Removes a handler.</summary>
-        public bool UnregisterEventHandler(ICloudRecoEventHandler _handler) => m_handlers.Remove(_handler);
 
         /// <summary>
         /// Simulated cloud recognition: the target is shown to the camera and each scanning CloudRecoBehaviour hands

@@ -47,11 +47,8 @@ namespace Example
             {
                 if (lines.TryTake(out string line, (int)(Engine.FrameInterval * 1000)))
                 {
-                    string reply;
-                    lock (Engine.Gate)
-                    {
-                        reply = Command(line.Trim());
-                    }
+                    string reply = null;
+                    Engine.Run(() => reply = Command(line.Trim()));
                     if (reply == null)
                     {
                         break;

@@ -44,10 +44,7 @@ namespace Tests
         {
             foreach (string line in _lines)
             {
-                lock (Engine.Gate)
-                {
-                    Assert.Equal("", Example.Program.Command(line));
-                }
+                Engine.Run(() => Assert.Equal("", Example.Program.Command(line)));
                 Engine.RunFor(0.3f);
             }
             return Example.Program.Screen();

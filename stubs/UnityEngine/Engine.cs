@@ -36,6 +36,7 @@ namespace UnityEngine
         static List<GameObject> s_capture;
         static readonly Stopwatch s_clock = Stopwatch.StartNew();
         static double s_lastTick = -1;
+        static readonly LoopScheduler s_loop = new LoopScheduler();
 
         /// <summary>Queues an action for the start of the next frame (any thread).</summary>
         public static void Post(Action _action) => s_posted.Enqueue(_action);
@@ -77,51 +78,64 @@ namespace UnityEngine
         #region Frame loop
 
         /// <summary>Runs one frame: scene loads, posted actions, Start, FixedUpdate, Update, invokes, coroutines, end of frame, destruction.</summary>
-        public static void Tick()
+        public static void Tick() => Run(Frame);
+
+        /// <summary>
+        /// Runs work on the loop, as a frame does: a callback that it chains onto a task with ContinueWith runs on the loop
+        /// between frames (a Unity main-thread dispatch); exceptions of the work are rethrown.
+        /// </summary>
+        public static void Run(Action _work)
         {
             lock (Gate)
             {
-                double now = s_clock.Elapsed.TotalSeconds;
-                Time.Advance(s_lastTick < 0 ? 0.02f : (float)Math.Min(now - s_lastTick, 0.333));
-                s_lastTick = now;
-                SceneManager.ProcessPending();
-                for (int n = s_posted.Count; n > 0 && s_posted.TryDequeue(out Action a); n--)
-                {
-                    try
-                    {
-                        a();
-                    }
-                    catch (Exception e)
-                    {
-                        Debug.LogException(e);
-                    }
-                }
-                foreach (MonoBehaviour mb in Behaviours())
-                {
-                    if (mb.m_enableSent && !mb.m_started && !mb.m_destroyed)
-                    {
-                        mb.m_started = true;
-                        mb.Message("Start");
-                    }
-                }
-                Send("FixedUpdate");
-                Resume(1);
-                Send("Update");
-                var invokes = s_invokes.Where(_i => _i.at <= Time.time).ToList();
-                s_invokes.RemoveAll(_i => _i.at <= Time.time);
-                foreach (var inv in invokes)
-                {
-                    if (!inv.mb.m_destroyed)
-                    {
-                        inv.mb.Message(inv.method);
-                    }
-                }
-                Resume(0);
-                Resume(2);
-                var destroys = s_destroys.Where(_d => _d.at <= Time.time).ToList();
-                s_destroys.RemoveAll(_d => _d.at <= Time.time);
-                destroys.ForEach(_d => DestroyNow(_d.obj));
+                Task task = new Task(_work);
+                task.RunSynchronously(s_loop);
+                task.GetAwaiter().GetResult();
             }
+        }
+
+        static void Frame()
+        {
+            double now = s_clock.Elapsed.TotalSeconds;
+            Time.Advance(s_lastTick < 0 ? 0.02f : (float)Math.Min(now - s_lastTick, 0.333));
+            s_lastTick = now;
+            SceneManager.ProcessPending();
+            for (int n = s_posted.Count; n > 0 && s_posted.TryDequeue(out Action a); n--)
+            {
+                try
+                {
+                    a();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+            foreach (MonoBehaviour mb in Behaviours())
+            {
+                if (mb.m_enableSent && !mb.m_started && !mb.m_destroyed)
+                {
+                    mb.m_started = true;
+                    mb.Message("Start");
+                }
+            }
+            Send("FixedUpdate");
+            Resume(1);
+            Send("Update");
+            var invokes = s_invokes.Where(_i => _i.at <= Time.time).ToList();
+            s_invokes.RemoveAll(_i => _i.at <= Time.time);
+            foreach (var inv in invokes)
+            {
+                if (!inv.mb.m_destroyed)
+                {
+                    inv.mb.Message(inv.method);
+                }
+            }
+            Resume(0);
+            Resume(2);
+            var destroys = s_destroys.Where(_d => _d.at <= Time.time).ToList();
+            s_destroys.RemoveAll(_d => _d.at <= Time.time);
+            destroys.ForEach(_d => DestroyNow(_d.obj));
         }
 
         /// <summary>Runs frames in real time for the given seconds.</summary>
@@ -589,6 +603,16 @@ namespace UnityEngine
         }
 
         #endregion
+    }
+
+    /// <summary>The scheduler of the work that the loop runs: queued tasks run between frames, inline only on the thread that holds the loop.</summary>
+    sealed class LoopScheduler : TaskScheduler
+    {
+        protected override void QueueTask(Task _task) => Engine.Post(() => TryExecuteTask(_task));
+
+        protected override bool TryExecuteTaskInline(Task _task, bool _wasQueued) => Monitor.IsEntered(Engine.Gate) && TryExecuteTask(_task);
+
+        protected override IEnumerable<Task> GetScheduledTasks() => null;
     }
 
     /// <summary>Frame time.</summary>

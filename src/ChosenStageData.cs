@@ -1,10 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using Evleren.Ardent.Data;
 using Evleren.Core.Utils;
 
 /// <summary>
 /// One state of a stage (approach, view, reveal or resolve): which of the prefab's states and interactables it shows, its
-/// text, tags and rotation, and the marker it was sent for. Compared by reference.
+/// text, tags and rotation, and the marker it was sent for. Compared by value over its own fields (not the marker), so a
+/// state that arrives over the network matches the one stored.
 /// </summary>
 [System.Serializable]
 public class ChosenStageData
@@ -79,4 +81,33 @@ public class ChosenStageData
             tags.Add(tag);
         }
     }
+
+    #region Equality
+    /// <summary>Equal when name, info, state, chosen index, interactables, rotation and tags match.</summary>
+    public override bool Equals(object _other)
+    {
+        ChosenStageData other = _other as ChosenStageData;
+        return !ReferenceEquals(other, null) && stateName == other.stateName && stateInfo == other.stateInfo && myState == other.myState &&
+               chosenIndex == other.chosenIndex && stateRotation == other.stateRotation &&
+               interactableIndexes.SequenceEqual(other.interactableIndexes) && tags.SequenceEqual(other.tags);
+    }
+
+    /// <summary>Hash of name, state and chosen index.</summary>
+    public override int GetHashCode()
+    {
+        return System.HashCode.Combine(stateName, myState, chosenIndex);
+    }
+
+    /// <summary>Value equality.</summary>
+    public static bool operator ==(ChosenStageData _a, ChosenStageData _b)
+    {
+        return ReferenceEquals(_a, _b) || (!ReferenceEquals(_a, null) && _a.Equals(_b));
+    }
+
+    /// <summary>Value inequality.</summary>
+    public static bool operator !=(ChosenStageData _a, ChosenStageData _b)
+    {
+        return !(_a == _b);
+    }
+    #endregion
 }

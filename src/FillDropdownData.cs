@@ -108,7 +108,10 @@ public class FillDropdownData : MonoBehaviour
         ChosenStageData data = m_tempStageData[drop.value];
 
         //We now have our data we need to set that one as active
-        GMUIManager.Instance.currSelectedPrefab.GetComponent<ViewStateSelector>().ToggleVisData(data);
+        if (GMUIManager.Instance.currSelectedPrefab != null)
+        {
+            GMUIManager.Instance.currSelectedPrefab.GetComponent<ViewStateSelector>().ToggleVisData(data);
+        }
         GMUIManager.Instance.currentStageData = data;
     }
 }

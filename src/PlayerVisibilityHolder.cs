@@ -40,11 +40,11 @@ public class PlayerVisibilityHolder : MonoBehaviour
 
     public void UpdateDropdown(List<ChosenStageData> _revealData, List<Tag> _tagFilterList)
     {
-        myRevealData = _revealData;
+        myRevealData = new List<ChosenStageData>();
 
         List<string> dropDataNames = new List<string>();
 
-        foreach (ChosenStageData data in myRevealData)
+        foreach (ChosenStageData data in _revealData)
         {
             bool foundTag = false;
 
@@ -72,6 +72,7 @@ public class PlayerVisibilityHolder : MonoBehaviour
                 }
             }
             dropDataNames.Add(data.stateName);
+            myRevealData.Add(data);
         }
 
         drop.ClearOptions();

@@ -68,10 +68,14 @@ namespace Tests
         {
             GMUIManager gm = InGame();
             Assert.Contains("TagFilters:\n      Content:\n        ( ) Goblin\n        ( ) Chest\n", Act("screen"));
-            Act("toggle Goblin");
-            Assert.Equal(new[] { new Tag("Goblin", "Enemy") }, gm.selectedTagFilters);
+            Act("toggle Chest");
+            Assert.Equal(new[] { new Tag("Chest", "Item") }, gm.selectedTagFilters);
             string screen = Act("pick Stages Cellar", "pick Stages Forest Clearing");
-            Assert.Contains("PlayerRevealStates: <Ambush> of {Ambush}\n", screen);
+            Assert.Contains("PlayerRevealStates: <Loot> of {Loot}\n", screen);
+            // The reveal sent is the one listed.
+            Act("tap Send Reveal");
+            Until(() => Count(NetworkSendCodes.VisibilityUpdate) == 1);
+            Assert.Equal("Loot", Last<ChosenViewableState>(NetworkSendCodes.VisibilityUpdate).stateName);
         }
 
         [Fact]
@@ -157,10 +161,17 @@ namespace Tests
         public void APlayerWhoLeavesLeavesTheLists()
         {
             GMUIManager gm = InGame();
+            // While the GM is in the AR view, Tam joins the game in progress, then Ayla leaves: Tam gets the party without Bram.
+            Act("tap AR View");
+            Join("127.0.0.22", "Tam", "Rook");
+            Until(() => Count(NetworkSendCodes.SessionData) == 3);
+            Got.Clear();
             m_ayla.Disconnect();
-            Until(() => GMNetworkManager.Instance.connClients.Count == 1);
-            Assert.Equal("Game Master", gm.playerData.Single().playerName);
-            Assert.DoesNotContain("[Bram]", Act("screen"));
+            Until(() => Count(NetworkSendCodes.PartyData) == 1);
+            Assert.Equal("Rook", LastParty().Single().characterName);
+            Assert.False(Logged("Exception"));
+            Assert.Equal(new[] { "Tam", "Game Master" }, gm.playerData.Select(_p => _p.playerName));
+            Assert.DoesNotContain("[Bram]", Act("tap GM View"));
         }
 
         [Fact]
@@ -176,6 +187,7 @@ namespace Tests
             // A second game in the same run ends in the menu too.
             Act("tap GM", "tap " + SessionName, "tap Host Session");
             Until(() => GMNetworkManager.Instance.isBroadcasting);
+            Assert.False(Logged("ArgumentException"));
             Act("tap Start Game");
             Until(() => SceneManager.GetSceneByName("GMControl").isLoaded);
             Act("tap Stop");

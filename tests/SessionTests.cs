@@ -204,6 +204,10 @@ namespace Tests
             Assert.Contains("\"Goblins!\"", screen);
             Assert.Contains("[Far off]\n      [Camp]\n      [Night camp]\n      [Ambush] (off)\n", screen);
             Assert.Contains("marker forest shows: Treeline\n", Act("tap Far off"));
+            // The approach state stored at the start, sent again, is listed once.
+            SendState(conn, "Far off", VisState.e_Approach, 0, "forest", 30f, "Smoke above the trees");
+            Until(() => Logged("Stage Name: Far off. Stage Stage: e_Approach"));
+            Assert.Equal(4, PlayerNetworkManager.Instance.visHandler.receivedVisibilityData["forest"].stageVisibilityData.Count);
 
             SendState(conn, "Secret door", VisState.e_Reveal, 0, "dungeon", 0f, "", 0);
             Until(() => PlayerData.Instance.sessionInit.currentSessionData.GetStageTransform("dungeon").isVisible);

@@ -76,6 +76,7 @@ namespace Evleren.Core.Networking
 		public void Host(int _maxClients)
 		{
 			connClients.Clear();
+			m_dataSentToPlayers.Clear();
 			isLoadingMenu = false;
             maxClients = _maxClients;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
@@ -619,6 +620,7 @@ public class CampaignManager : MonoBehaviour
     /// </summary>
     public void ExitToMenu()
     {
+        CleanUp();
         SceneManager.UnloadSceneAsync(4);
         SceneManager.LoadScene(5, LoadSceneMode.Additive);
     }
@@ -786,17 +788,26 @@ public class CampaignManager : MonoBehaviour
     /// </summary>
     public void EditSession()
     {
-        if (currentSession.sessionName != editSessionName.text)
-        {
-            CloudFunctionHandler.DeleteSessionData(currentSession.sessionName);
-        }
+        var oldSessionName = currentSession.sessionName;
 
         currentCampaign.RemoveSession(currentSession);
 
         currentSession.sessionName = editSessionName.text;
-        currentSession.sessionDescription = editSessionDescription.text;
 
-        currentCampaign.AddNewSession(currentSession);
+        // A name that another session holds is refused: the session stays as it was and the edit stays in the fields.
+        if (!currentCampaign.AddNewSession(currentSession))
+        {
+            currentSession.sessionName = oldSessionName;
+            currentCampaign.AddNewSession(currentSession);
+            return;
+        }
+
+        if (oldSessionName != currentSession.sessionName)
+        {
+            CloudFunctionHandler.DeleteSessionData(oldSessionName);
+        }
+
+        currentSession.sessionDescription = editSessionDescription.text;
 
         BinarySaveSessionData(Application.persistentDataPath, "CampaignCreation/SessionData", currentSession);
         BinarySaveCampaignData(Application.persistentDataPath, "CampaignCreation/CampaignData");
@@ -909,7 +920,7 @@ public class CampaignManager : MonoBehaviour
     {
         if (m_currentEditedStage == null) { return; }
 
-        var viewStateSelector = modelViewerParent.GetComponentInChildren<ViewStateSelector>();
+        var viewStateSelector = m_stageInstance.GetComponent<ViewStateSelector>();
 
         // This is what actually does the toggling of the interactable game objects (i.e. make them visible to the camera.)
         viewStateSelector.ToggleVisData(m_currentEditedStage.myState, m_currentEditedStage.chosenIndex, m_currentEditedStage.interactableIndexes);
@@ -1958,7 +1969,9 @@ public class CampaignManager : MonoBehaviour
 
         bf.Serialize(fileStream, currentCampaign.stageTransforms);
 
-        var temp = new byte[fileStream.Length];
+        var campaignBytes = m_campaignList.ConvertAll(_campaign => _campaign.ToByteArray());
+
+        var temp = new byte[sizeof(int) * 2 + campaignBytes.Sum(_bytes => sizeof(int) + _bytes.Length)];
 
         var byteWrap = new ByteWrap(temp);
 
@@ -1968,7 +1981,7 @@ public class CampaignManager : MonoBehaviour
 
         for (var i = 0; i < m_campaignList.Count; i++)
         {
-            byteWrap.JoinByteArray(m_campaignList[i].ToByteArray());
+            byteWrap.JoinByteArray(campaignBytes[i]);
         }
 
         var returnTemp = new byte[byteWrap.CurrentIndex()];

@@ -101,9 +101,15 @@ namespace Tests
             Assert.DoesNotContain("KitMenuCanvas", screen);
             Assert.Empty(Kit.m_campaignList);
 
+            // Sessions that change after the kit was left (saved on another device) leave its menu alone.
+            Act("type NewCampaignName Saga", "tap Create New Campaign");
+            Settle();
             screen = Act("tap Exit To Menu");
+            FirebaseDatabase.DefaultInstance.GetReference($"users/{Uid}/CampaignCreation/SessionData/Elsewhere/sessionName").SetValueAsync("Elsewhere").Wait();
+            Assert.Equal(screen, Act("wait 0.5"));
             Assert.Contains("[Open Creation Kit]", screen);
             Assert.DoesNotContain("KitCanvas:", screen);
+            File.Delete(Path.Combine(local, "CampaignData.bin"));
 
             // The stored file can't be written over a folder of the same name: the download fails.
             Directory.CreateDirectory(Path.GetDirectoryName(Stored("CampaignData.bin")));
@@ -128,7 +134,8 @@ namespace Tests
             Assert.Contains("EditCampaignDescription: \"Epic\"", screen);
             Assert.Contains("[Save Campaign] (off)", screen);
 
-            Act("type EditCampaignName Saga Two", "tap Save Campaign");
+            string tale = new string('e', 20000);
+            Act("type EditCampaignName Saga Two", "type EditCampaignDescription " + tale, "tap Save Campaign");
             Settle();
             Act("tap Campaigns", "type NewCampaignName Side", "tap Create New Campaign");
             Settle();
@@ -144,7 +151,7 @@ namespace Tests
             screen = See("[Saga Two]");
             Assert.DoesNotContain("[Side]", screen);
             screen = Act("tap Saga Two", "tap Edit Campaign");
-            Assert.Contains("EditCampaignDescription: \"Epic\"", screen);
+            Assert.Contains($"EditCampaignDescription: \"{tale}\"", screen);
         }
 
         [Fact]
@@ -168,7 +175,16 @@ namespace Tests
             Until(() => Db("Intro") == null && !File.Exists(Stored("Intro.bin")) && File.Exists(Stored("Prologue.bin")));
             Assert.DoesNotContain("[Intro]", screen);
 
-            Act("tap Finale", "tap Remove Session");
+            // A name another session holds is refused: nothing is saved, renamed or deleted, and the edit stays.
+            byte[] prologue = File.ReadAllBytes(Stored("Prologue.bin"));
+            Act("tap Finale", "type EditSessionName Prologue", "tap Save Session");
+            See("There is already a session in this campaign with that name");
+            screen = Act("tap OK", "wait 1");
+            Assert.Contains("EditSessionName: \"Prologue\"", screen);
+            Assert.Equal(prologue, File.ReadAllBytes(Stored("Prologue.bin")));
+            Assert.True(Db("Finale/sessionName") != null && File.Exists(Stored("Finale.bin")));
+
+            Act("tap Finale", "tap Discard", "tap Remove Session");
             Until(() => Db("Finale") == null && !Screen().Contains("[Finale]"));
             Assert.Equal(new[] { "Prologue" }, Kit.currentCampaign.GetSessionList().Keys);
 
@@ -297,6 +313,12 @@ namespace Tests
             Assert.Contains("State Name: Sign", screen);
             Assert.Contains("Mood : Hostile", screen);
             Assert.Contains("State Name: Brawl", screen);
+
+            // Opened again, the new model shows its first state at once.
+            Act("tap tavern_common_room");
+            Transform reopened = Live("tavern_common_room(Clone)").transform;
+            Assert.NotSame(model, reopened);
+            Assert.True(reopened.Find("Approach/Windows").gameObject.activeSelf && reopened.Find("Interactables/Barkeep").gameObject.activeSelf);
         }
 
         [Fact]

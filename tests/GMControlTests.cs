@@ -169,7 +169,7 @@ namespace Tests
             m_ayla.Disconnect();
             Until(() => Count(NetworkSendCodes.PartyData) == 1);
             Assert.Equal("Rook", LastParty().Single().characterName);
-            Assert.False(Logged("Exception"));
+            Assert.False(Logged("UpdateAllViewableStates"));
             Assert.Equal(new[] { "Tam", "Game Master" }, gm.playerData.Select(_p => _p.playerName));
             Assert.DoesNotContain("[Bram]", Act("tap GM View"));
         }

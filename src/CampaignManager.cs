@@ -1961,14 +1961,6 @@ public class CampaignManager : MonoBehaviour
     /// <param name="_fileName">The file name to use, to find the data again in future.</param>
     public void BinarySaveCampaignData(string _filePath, string _fileName)
     {
-        Stream fileStream = new MemoryStream();
-
-        IFormatter bf = new BinaryFormatter();
-
-        bf.Serialize(fileStream, m_campaignList);
-
-        bf.Serialize(fileStream, currentCampaign.stageTransforms);
-
         var campaignBytes = m_campaignList.ConvertAll(_campaign => _campaign.ToByteArray());
 
         var temp = new byte[sizeof(int) * 2 + campaignBytes.Sum(_bytes => sizeof(int) + _bytes.Length)];

@@ -519,7 +519,21 @@ public class CampaignManager : MonoBehaviour
 
 
 
-        Invoke("CheckCampaignSessionsAgainstFirebase", 5f);
+        // The check waits until the database has answered with every session entry, however slow
+        // the network; when it cannot answer, no session is removed.
+        m_sessionDatabseReference.GetValueAsync().ContinueWith(_task =>
+        {
+            if (_task.IsFaulted || _task.IsCanceled) { return; }
+
+            foreach (var entry in _task.Result.Children)
+            {
+                if (!m_sessionDatabaseEntries.ContainsKey(entry.Key))
+                {
+                    m_sessionDatabaseEntries.Add(entry.Key, entry);
+                }
+            }
+            CheckCampaignSessionsAgainstFirebase();
+        });
 
 
         PopulateSessionScrollList(sessionScrollRect);
@@ -1135,7 +1149,7 @@ public class CampaignManager : MonoBehaviour
             }
         }
 
-        var tagType = _editGrouping.name.TrimEnd("Edit".ToCharArray());
+        var tagType = _editGrouping.name.EndsWith("Edit") ? _editGrouping.name.Substring(0, _editGrouping.name.Length - "Edit".Length) : _editGrouping.name;
 
         m_currStageTransform.tags.Add(new Tag(valueToAdd, tagType));
     }
@@ -1406,7 +1420,7 @@ public class CampaignManager : MonoBehaviour
         }
 
         _scrollRect.content.GetComponent<RectTransform>().sizeDelta = new Vector2(0,
-            creationKitButton.GetComponent<RectTransform>().rect.height * m_campaignList.Count);
+            creationKitButton.GetComponent<RectTransform>().rect.height * m_currStageTransform.tags.Count(_tag => _tag.TagType == _dictValue));
 
     }
 
@@ -1940,6 +1954,7 @@ public class CampaignManager : MonoBehaviour
         if (m_stagePrefabToLoad == null)
         {
             Debug.LogErrorFormat("Unable to get prefab for gameobject: {0}", _prefabName);
+            return;
         }
 
         m_stageInstance = Instantiate(m_stagePrefabToLoad, modelViewerParent.transform);

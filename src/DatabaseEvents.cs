@@ -51,6 +51,7 @@ public class DatabaseEvents : MonoBehaviour
         }
 
         m_databaseObjects.Clear();
+        m_betaDataBaseObjects.Clear();
 
         m_playerReference = FirebaseFriends.CreateDatabaseReference($"users/{FirebaseFriends.user.UserId}/CampaignCreation/SessionData");
         m_playerReference.ChildAdded += UpdateList;
@@ -187,6 +188,7 @@ public class DatabaseEvents : MonoBehaviour
         spawnedButtons.Clear();
 
         m_databaseObjects.Clear();
+        m_betaDataBaseObjects.Clear();
         
         m_playerReference = null;
         m_betaReference = null;

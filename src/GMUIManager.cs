@@ -80,6 +80,7 @@ public class GMUIManager : UIController
         if (Instance != null)
         {
             DestroyImmediate(Instance);
+            Instance = this;
         }
         else
         {

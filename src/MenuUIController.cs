@@ -38,6 +38,7 @@ public class MenuUIController : MonoBehaviour
         if (Instance != null)
         {
             DestroyImmediate(Instance);
+            Instance = this;
         }
         else
         {

@@ -45,7 +45,7 @@ public class RotateModelViewer : MonoBehaviour
 
     public void CentreObject()
     {
-        objectToMove.transform.rotation = new Quaternion(0, 0, 0, 0);
+        objectToMove.transform.rotation = Quaternion.identity;
     }
 
     public void FitToScreen()
@@ -61,9 +61,10 @@ public class RotateModelViewer : MonoBehaviour
         yield return new WaitForEndOfFrame();
 
         //While the edges of the camera don't ever change between frames
-        modelViewCam.targetTexture = new RenderTexture((int)(Screen.width * modelViewCam.rect.size.x), (int)(Screen.height * modelViewCam.rect.size.y), (int)modelViewCam.depth);
+        modelViewCam.targetTexture = new RenderTexture((int)(Screen.width * modelViewCam.rect.size.x), (int)(Screen.height * modelViewCam.rect.size.y), 24);
         m_screenTexture = new Texture2D(modelViewCam.targetTexture.width, modelViewCam.targetTexture.height);
-        while (!hasHitEdge)
+        // The field of view narrows no further than the cutoff, in case no edge is ever hit.
+        while (!hasHitEdge && modelViewCam.fieldOfView > cutoff)
         {
             RenderTexture.active = modelViewCam.targetTexture;
             modelViewCam.Render();
@@ -108,7 +109,7 @@ public class RotateModelViewer : MonoBehaviour
             }
         }
         
-        //Break loop if have hit an edge.
+        //Break loop if have hit an edge or the cutoff.
         Debug.Log("Has hit, quitting");
         modelViewCam.targetTexture = null;
         System.GC.Collect();

@@ -199,11 +199,11 @@ public class Session
             if (ret.Contains(entry.Value.assetBundleUsed) == false)
             {
                 ret.Add(entry.Value.assetBundleUsed);
+            }
 
-                if (ret.Contains(entry.Value.datasetName) == false)
-                {
-                    ret.Add(entry.Value.datasetName);
-                }
+            if (ret.Contains(entry.Value.datasetName) == false)
+            {
+                ret.Add(entry.Value.datasetName);
             }
         }
 

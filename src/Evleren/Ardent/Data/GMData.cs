@@ -24,6 +24,7 @@ namespace Evleren.Ardent.Data
             if(Instance != null)
             {
                 DestroyImmediate(this);
+                return;
             }
             else
             {

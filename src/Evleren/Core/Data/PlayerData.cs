@@ -25,6 +25,7 @@ namespace Evleren.Core.Data
             if(Instance != null)
             {
                 DestroyImmediate(this);
+                return;
             }
             else
             {

@@ -274,7 +274,7 @@ namespace Evleren.Core.FirebaseFriends
             user.SendEmailVerificationAsync().ContinueWith(task =>
             {
                 Debug.Log("Email Verification Sent");
-                TaskOutputHandlerFirebaseUser((Task<FirebaseUser>)task);
+                TaskOutputHandlerGeneric(task);
             });
         }
 
@@ -337,10 +337,19 @@ namespace Evleren.Core.FirebaseFriends
             // Wait for the value to be set
             yield return new WaitForEndOfFrame();
 
+            // Nothing is copied when the get failed or has not answered yet.
+            if (_valueSnapshot == null)
+            {
+                Debug.Log("Value not found");
+                yield break;
+            }
+
             yield return targetSetReference.SetValueAsync(_valueSnapshot.Value).ContinueWith(task =>
             {
-                TaskOutputHandlerGeneric(task);
-                _callbackFunction.Invoke();
+                if (TaskOutputHandlerGeneric(task) != null)
+                {
+                    _callbackFunction.Invoke();
+                }
             });
             Debug.Log("Value Updated");
         }
@@ -352,8 +361,10 @@ namespace Evleren.Core.FirebaseFriends
 
             yield return targetReference.SetRawJsonValueAsync(_jsonData).ContinueWith(task =>
             {
-                TaskOutputHandlerGeneric(task);
-                _callbackFunction.Invoke();
+                if (TaskOutputHandlerGeneric(task) != null)
+                {
+                    _callbackFunction.Invoke();
+                }
             });
         }
 
@@ -462,8 +473,14 @@ namespace Evleren.Core.FirebaseFriends
                 })
                 ).ContinueWith(task =>
                 {
-                    TaskOutputHandlerGeneric(task);
-                    _callbackFunction.Invoke();
+                    if (TaskOutputHandlerGeneric(task) == null)
+                    {
+                        _errorCallback.Invoke();
+                    }
+                    else
+                    {
+                        _callbackFunction.Invoke();
+                    }
                 });
             }
             else
@@ -471,8 +488,14 @@ namespace Evleren.Core.FirebaseFriends
                 yield return targetStorageReference.GetFileAsync(_localTargetPath).ContinueWith(task =>
                 {
                     //Task output handler returns task if all gucci and null if bad
-                    TaskOutputHandlerGeneric(task);
-                    _callbackFunction.Invoke();
+                    if (TaskOutputHandlerGeneric(task) == null)
+                    {
+                        _errorCallback.Invoke();
+                    }
+                    else
+                    {
+                        _callbackFunction.Invoke();
+                    }
                 });
             }
         }
@@ -507,7 +530,8 @@ namespace Evleren.Core.FirebaseFriends
 
                     Task output = TaskOutputHandlerGeneric(task, (notFound) =>
                     {
-                        fileNotFound = notFound;
+                        // Without a not-found callback a missing file counts as a failed download.
+                        fileNotFound = notFound && _fileNotFoundCallback != null;
                         if (notFound && _fileNotFoundCallback != null)
                         {
                             _fileNotFoundCallback.Invoke(); 
@@ -532,8 +556,24 @@ namespace Evleren.Core.FirebaseFriends
                 yield return targetStorageReference.GetFileAsync(_localTargetPath).ContinueWith(task =>
                 {
                     //Task output handler returns task if all gucci and null if bad
-                    TaskOutputHandlerGeneric(task);
-                    _callbackFunction.Invoke();
+                    bool fileNotFound = false;
+                    Task output = TaskOutputHandlerGeneric(task, (notFound) =>
+                    {
+                        fileNotFound = notFound && _fileNotFoundCallback != null;
+                        if (fileNotFound)
+                        {
+                            _fileNotFoundCallback.Invoke();
+                        }
+                    });
+
+                    if (output != null)
+                    {
+                        _callbackFunction.Invoke();
+                    }
+                    else if (!fileNotFound)
+                    {
+                        _errorCallback.Invoke();
+                    }
                 });
             }
         }
@@ -668,8 +708,10 @@ namespace Evleren.Core.FirebaseFriends
             Firebase.Database.DatabaseReference targetReference = ConvertArrayToReference(_children, rootReference);
             yield return targetReference.RemoveValueAsync().ContinueWith(task =>
             {
-                TaskOutputHandlerGeneric(task);
-                _callbackFunction.Invoke();
+                if (TaskOutputHandlerGeneric(task) != null)
+                {
+                    _callbackFunction.Invoke();
+                }
             });
             
         }

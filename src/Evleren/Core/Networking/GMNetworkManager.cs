@@ -167,7 +167,8 @@ namespace Evleren.Core.Networking
 
 			Debug.Log(_player.id);
 
-			if (_player.id < connClients.Count)
+			// The host's own entry has id 99 (see Host); every other id is a client connection.
+			if (_player.id != 99)
 			{
 				NetworkServer.SendToClient(_player.id, NetworkSendCodes.VisibilityUpdate, _toSendMessage);
 			}

@@ -22,6 +22,7 @@ namespace Evleren.Core.Networking
 			ip = _ip;
 			name = _name;
 			id = _id;
+			userCharacter = _userChar;
 
 			isReady = false;
 			hasDced = false;

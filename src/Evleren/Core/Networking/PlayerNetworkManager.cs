@@ -248,6 +248,7 @@ namespace Evleren.Core.Networking
             {
                 Destroy(host);
             }
+            lobbyHostButtons.Clear();
             AssetBundleHandler.Instance.UnloadAllLoadedBundles();
         }
         #endregion

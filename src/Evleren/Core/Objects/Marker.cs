@@ -27,8 +27,8 @@ namespace Evleren.Core.Objects
         private TrackableBehaviour m_trackableBehaviour;		            //Vuforia's marker behaviour object. Used to determine what is happening with the given object: found, lost, etc.  
         private Vector3 m_originalScale;                                    //Stored scale of the stage object eventually passed into the stage's viewstateselector for it to handle.
         /// <summary>
-        /// Cached on the first successful find, so later finds take the else branch and skip the
-        /// ContainsKey check.
+        /// Cached on the first find, so later finds take the else branch; both branches register it
+        /// once the marker has visibility data.
         /// </summary>
         private ViewStateSelector m_viewData;                               //Instance of the selector pulled off the instance when found.
         private Coroutine m_poolerDelay;                                    //Delay in case marker is found again while trying to remove the object.
@@ -88,6 +88,8 @@ namespace Evleren.Core.Objects
                 m_poolerDelay = null;
                 return;
             }
+            // Found again while still shown (DETECTED, then TRACKED): the instance is kept.
+            if (m_markerObjectInst != null) return;
             Debug.LogFormat("FOUND Trackable with name {0}", m_trackableBehaviour.TrackableName);
 
             Session.StageTransform _myTransform = null;
@@ -161,23 +163,24 @@ namespace Evleren.Core.Objects
                 }
 
                 //If we don't have a marker stored, it means that a GM hasn't sent a state associated with the marker yet, so we have nothing to toggle
-                if (!_visHandler.receivedVisibilityData.ContainsKey(markerName)) return;
+                if (_visHandler.receivedVisibilityData.ContainsKey(markerName))
+                {
+                    // Registering the selector lets later network updates toggle this stage at once
+                    // (see ClientOnVisibilityUpdateData).
+                    _visHandler.receivedVisibilityData[markerName].viewStateSelector = m_viewData;
 
-                // Registering the selector lets later network updates toggle this stage at once
-                // (see ClientOnVisibilityUpdateData).
-                _visHandler.receivedVisibilityData[markerName].viewStateSelector = m_viewData;
-
-                VisibilityHandler.VisibilityStoredData _visStorage = _visHandler.receivedVisibilityData[markerName];
-                // The current state is the stored entry at currentStateVisIndex.
-                ChosenStageData _recievedVisData = _visStorage.stageVisibilityData[_visStorage.currentStateVisIndex];
-                _visHandler.ToggleVisData(markerName, _recievedVisData);
+                    VisibilityHandler.VisibilityStoredData _visStorage = _visHandler.receivedVisibilityData[markerName];
+                    // The current state is the stored entry at currentStateVisIndex.
+                    ChosenStageData _recievedVisData = _visStorage.stageVisibilityData[_visStorage.currentStateVisIndex];
+                    _visHandler.ToggleVisData(markerName, _recievedVisData);
+                }
             }
-            else
+            else if (_visHandler.receivedVisibilityData.ContainsKey(markerName))
             {
                 //When care about setting the viewstatedata properly here if we are GM, because all marker found should be related to states
                 VisibilityHandler.VisibilityStoredData _visStorage = _visHandler.receivedVisibilityData[markerName];
-                // Same lookup as above, without the key check, because the selector is already
-                // registered.
+                // Registered here too, for a first find that came before any visibility data.
+                _visStorage.viewStateSelector = m_viewData;
                 ChosenStageData _recievedVisData = _visStorage.stageVisibilityData[_visStorage.currentStateVisIndex];
                 _visHandler.ToggleVisData(markerName, _recievedVisData);
             }

@@ -82,6 +82,9 @@ namespace Evleren.Core.Objects
                 return;
             }
 
+            // Found again while still shown (DETECTED, then TRACKED): the party is kept.
+            if (m_instancedCharacters.Count > 0) return;
+
             Debug.LogFormat("FOUND Trackable with name {0}", m_trackableBehaviour.TrackableName);
 
             if (m_characterPrefabs.Count == 0 || PlayerNetworkManager.Instance.refreshParty)
@@ -107,7 +110,11 @@ namespace Evleren.Core.Objects
             {
                 return;
             }
-            ///Replacing other currently used party characters
+            ///Replacing other currently used party characters, the placed ones go back to their pools
+            for (int i = 0; i < m_instancedCharacters.Count; i++)
+            {
+                AppManager.Instance.objectPooler.ReturnToPool(m_characterPrefabs[i], m_instancedCharacters[i]);
+            }
             m_characterPrefabs.Clear();
             m_instancedCharacters.Clear();
             foreach (var charData in PlayerData.Instance.partyCharacters)
@@ -149,6 +156,7 @@ namespace Evleren.Core.Objects
             }
 
             bool isDownloading = true;
+            bool hasFailed = false;
 
             StartCoroutine(DownloadAsset.Instance.DownloadGetDatabaseMultiple(assetBundlesNeeded, () =>
             {
@@ -161,6 +169,7 @@ namespace Evleren.Core.Objects
                             {
                                 ErrorHandler.Instance.DisplayErrorMessage("Asset Bundle Download Failure",
                                     $"Failed to download Asset Bundles. Bundle File: {assetName}");
+                                hasFailed = true;
                                 isDownloading = false;
                                 return;
                             }));
@@ -168,7 +177,11 @@ namespace Evleren.Core.Objects
             yield return new WaitWhile(() => isDownloading == true);
 
             VuforiaBehaviour.Instance.enabled = true;
-            InitPrefabs();
+            // After a failure the party waits for the marker's next find, which tries again.
+            if (!hasFailed)
+            {
+                InitPrefabs();
+            }
         }
 
         private void InstantiateAndOffset()

@@ -64,7 +64,7 @@ namespace Evleren.Core.Utils
 
         public byte GetUByte()
         {
-            if (m_arrayIndex <= m_arrayData.Length)
+            if (m_arrayIndex < m_arrayData.Length)
             {
                 return m_arrayData[m_arrayIndex++];
             }
@@ -109,7 +109,7 @@ namespace Evleren.Core.Utils
 
         public SByte GetSByte()
         {
-            if (m_arrayIndex <= m_arrayData.Length)
+            if (m_arrayIndex < m_arrayData.Length)
             {
                 return (sbyte)m_arrayData[m_arrayIndex++];
             }
@@ -178,7 +178,7 @@ namespace Evleren.Core.Utils
 
         public bool GetBool()
         {
-            if (m_arrayIndex <= (m_arrayData.Length))
+            if (m_arrayIndex < (m_arrayData.Length))
             {
                 bool b = BitConverter.ToBoolean(m_arrayData, m_arrayIndex);
                 m_arrayIndex += 1;
@@ -193,7 +193,7 @@ namespace Evleren.Core.Utils
             if (m_arrayIndex <= (m_arrayData.Length - 2))
             {
                 char c = BitConverter.ToChar(m_arrayData, m_arrayIndex);
-                m_arrayIndex += 1;
+                m_arrayIndex += 2;
 
                 return c;
             }
@@ -236,7 +236,7 @@ namespace Evleren.Core.Utils
 
         public void SetUByte(byte _value)
         {
-            if (m_arrayIndex <= m_arrayData.Length)
+            if (m_arrayIndex < m_arrayData.Length)
             {
                 m_arrayData[m_arrayIndex++] = _value;
             }
@@ -244,7 +244,7 @@ namespace Evleren.Core.Utils
 
         public void SetUShort(UInt16 _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 2))
+            if (m_arrayIndex <= (m_arrayData.Length - 2))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -254,7 +254,7 @@ namespace Evleren.Core.Utils
 
         public void SetUInt(UInt32 _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 4))
+            if (m_arrayIndex <= (m_arrayData.Length - 4))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -264,7 +264,7 @@ namespace Evleren.Core.Utils
 
         public void SetULong(UInt64 _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 8))
+            if (m_arrayIndex <= (m_arrayData.Length - 8))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -274,7 +274,7 @@ namespace Evleren.Core.Utils
 
         public void SetSByte(sbyte _value)
         {
-            if (m_arrayIndex <= m_arrayData.Length)
+            if (m_arrayIndex < m_arrayData.Length)
             {
                 m_arrayData[m_arrayIndex++] = (byte)_value;
             }
@@ -282,7 +282,7 @@ namespace Evleren.Core.Utils
 
         public void SetSShort(Int16 _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 2))
+            if (m_arrayIndex <= (m_arrayData.Length - 2))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -292,7 +292,7 @@ namespace Evleren.Core.Utils
 
         public void SetSInt(int _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 4))
+            if (m_arrayIndex <= (m_arrayData.Length - 4))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -302,7 +302,7 @@ namespace Evleren.Core.Utils
 
         public void SetSLong(Int64 _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 8))
+            if (m_arrayIndex <= (m_arrayData.Length - 8))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -312,7 +312,7 @@ namespace Evleren.Core.Utils
 
         public void SetFloat(float _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 4))
+            if (m_arrayIndex <= (m_arrayData.Length - 4))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -322,7 +322,7 @@ namespace Evleren.Core.Utils
 
         public void SetDouble(double _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length - 8))
+            if (m_arrayIndex <= (m_arrayData.Length - 8))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
@@ -342,17 +342,17 @@ namespace Evleren.Core.Utils
 
         public void setChar(char _value)
         {
-            if (m_arrayIndex < (m_arrayData.Length))
+            if (m_arrayIndex <= (m_arrayData.Length - 2))
             {
                 byte[] bytes = BitConverter.GetBytes(_value);
                 bytes.CopyTo(m_arrayData, m_arrayIndex);
-                m_arrayIndex += 1;
+                m_arrayIndex += 2;
             }
         }
 
         public void SetCharArray(char[] a)
         {
-            if (m_arrayIndex <= (m_arrayData.Length - (a.Length * 2) + 2))
+            if (m_arrayIndex <= (m_arrayData.Length - (a.Length * 2) - 2))
             {
                 byte[] bytesLength = BitConverter.GetBytes((UInt16)a.Length);
                 bytesLength.CopyTo(m_arrayData, m_arrayIndex);

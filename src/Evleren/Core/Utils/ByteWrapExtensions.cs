@@ -30,11 +30,10 @@ namespace Evleren.Core.Utils
             return _wrap.GetBool() ? new string(_wrap.GetCharArray()) : null;
         }
 
-        /// <summary>Runs the writer on a buffer of at least the given size and returns exactly the bytes written.</summary>
+        /// <summary>Runs the writer on a buffer of the given size and returns exactly the bytes written.</summary>
         public static byte[] Build(int _size, Action<ByteWrap> _write)
         {
-            // ByteWrap's setters want a few spare bytes past the last value, hence the slack.
-            byte[] buffer = new byte[_size + 8];
+            byte[] buffer = new byte[_size];
             ByteWrap byteWrap = new ByteWrap(buffer);
             _write(byteWrap);
             byte[] exactSized = new byte[byteWrap.CurrentIndex()];

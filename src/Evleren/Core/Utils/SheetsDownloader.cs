@@ -43,18 +43,17 @@ namespace Evleren.Core.Utils
 
                 if (!_splitUrl.Contains("spreadsheets"))
                 {
-                    Debug.LogErrorFormat("Given link is not a google spreadsheet. Exiting function. Sheet name: {0}", doc.sheetName);
-                    // Returning here leaves every later entry in sheetList unparsed, yet
-                    // GetSheetData still downloads them with whatever IDs they already held.
-                    return;
+                    Debug.LogErrorFormat("Given link is not a google spreadsheet. Skipping it. Sheet name: {0}", doc.sheetName);
+                    // Only this entry is left unparsed; the later entries in sheetList are still parsed.
+                    continue;
                 }
 
                 int count = _splitUrl.Length - 1;
-                // The second-to-last segment is the document ID, and the text after the first '='
-                // in the last segment is the tab. ".../spreadsheets/d/ABC/edit#gid=42" gives docID
-                // "ABC" and tabID "42". A last segment without '=' makes the index throw.
+                // The second-to-last segment is the document ID, and the number after "gid=" in
+                // the last segment is the tab. ".../spreadsheets/d/ABC/edit#gid=42" gives docID
+                // "ABC" and tabID "42". A last segment without "gid=" gives no tab (the first one).
                 doc.docID = _splitUrl[count - 1];
-                doc.tabID = _splitUrl[count].Split('=')[1];
+                doc.tabID = Regex.Match(_splitUrl[count], @"gid=(\d+)").Groups[1].Value;
             }
         }
 
@@ -70,7 +69,7 @@ namespace Evleren.Core.Utils
 
             int count = _splitUrl.Length - 1;
             _docToParse.docID = _splitUrl[count - 1];
-            _docToParse.tabID = _splitUrl[count].Split('=')[1];
+            _docToParse.tabID = Regex.Match(_splitUrl[count], @"gid=(\d+)").Groups[1].Value;
         }
 
 

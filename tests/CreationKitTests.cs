@@ -348,9 +348,14 @@ namespace Tests
             Assert.Contains("[Cobbled]", screen);
             Assert.Contains("[Damp]", screen);
 
+            // The group's name less "Edit" is the type, even when the type ends in one of its letters.
+            GameObject mood = Example.Ui.Panel("MoodEdit", null);
+            Example.Ui.Field("AddTagInputField", mood.transform).text = "Gloomy";
+            Engine.Run(() => Kit.AddStageTransformTag(mood));
+
             screen = Act("tap Cobbled", "type EncounterName Cellar", "tap Save Encounter");
             Assert.DoesNotContain("[Cobbled]", screen);
-            Assert.Equal(new Tag("Damp", "Location"), Assert.Single(Kit.currentCampaign.stageTransforms[0].tags));
+            Assert.Equal(new[] { new Tag("Damp", "Location"), new Tag("Gloomy", "Mood") }, Kit.currentCampaign.stageTransforms[0].tags);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Evleren.Ardent.Data;
 using Evleren.Core.Networking;
+using Evleren.Core.Utils;
 using Xunit;
 
 namespace Tests
@@ -73,6 +74,8 @@ namespace Tests
             stage.approachData.Add(new ChosenStageData { stateName = "Far", myState = VisState.e_Approach });
             stage.tags.Add(new Tag("Night", "Time"));
             session.CreateStage("forest_target", stage);
+            // A second stage from the same bundle on another dataset needs that dataset too.
+            session.CreateStage("cave_target", new Session.StageTransform { name = "Cave", prefabUsed = "cave", assetBundleUsed = "stages", imageTargetName = "cave_target", datasetName = "more" });
 
             Session back = new Session();
             back.InitilizeFromByteArray(session.ToByteArray());
@@ -81,8 +84,29 @@ namespace Tests
             Session.StageTransform readStage = back.GetStageTransform("forest_target");
             Assert.Equal("Forest", readStage.name);
             Assert.Equal("Far", Assert.Single(readStage.approachData).stateName);
-            Assert.Equal(new List<string> { "stages", "markers" }, back.GetStageAssetBundles());
-            Assert.Equal(new List<string> { "markers" }, back.GetDataSetsRequired());
+            Assert.Equal(new List<string> { "stages", "markers", "more" }, back.GetStageAssetBundles());
+            Assert.Equal(new List<string> { "markers", "more" }, back.GetDataSetsRequired());
+        }
+
+        [Fact]
+        public void ByteWrapFillsABufferToItsLastByteAndKeepsCharsTwoBytesWide()
+        {
+            byte[] buffer = new byte[2 + 6 + 4];
+            ByteWrap wrap = new ByteWrap(buffer);
+            wrap.setChar('é');
+            wrap.SetCharArray("ab".ToCharArray());
+            wrap.JoinByteArray(new byte[0]);
+            Assert.Equal(buffer.Length, wrap.CurrentIndex());
+
+            ByteWrap read = new ByteWrap(buffer);
+            Assert.Equal('é', read.GetChar());
+            Assert.Equal("ab", new string(read.GetCharArray()));
+            Assert.Empty(read.GetByteArray());
+
+            // Without room for the whole array nothing is written.
+            ByteWrap small = new ByteWrap(new byte[5]);
+            small.SetCharArray("ab".ToCharArray());
+            Assert.Equal(0, small.CurrentIndex());
         }
     }
 }

@@ -172,6 +172,10 @@ namespace Tests
             Assert.False(Logged("UpdateAllViewableStates"));
             Assert.Equal(new[] { "Tam", "Game Master" }, gm.playerData.Select(_p => _p.playerName));
             Assert.DoesNotContain("[Bram]", Act("tap GM View"));
+            // Tam's connection id is no longer below the number of clients: his state still goes to him.
+            Act("tap Rook");
+            Until(() => Count(NetworkSendCodes.VisibilityUpdate) == 1);
+            Assert.False(GMNetworkManager.Instance.visHandler.receivedVisibilityData.ContainsKey("forest"));
         }
 
         [Fact]

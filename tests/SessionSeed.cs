@@ -42,11 +42,14 @@ namespace Tests
             }
         }
 
-        protected bool Logged(string _part)
+        protected bool Logged(string _part) => Times(_part) > 0;
+
+        /// <summary>How many log lines hold the text.</summary>
+        protected int Times(string _part)
         {
             lock (m_logs)
             {
-                return m_logs.Any(_l => _l.Contains(_part));
+                return m_logs.Count(_l => _l.Contains(_part));
             }
         }
 

@@ -7,6 +7,7 @@ using Evleren.Ardent.Data;
 using Evleren.Core;
 using Evleren.Core.Data;
 using Evleren.Core.Networking;
+using Evleren.Core.Objects;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
@@ -181,6 +182,10 @@ namespace Tests
             Assert.Equal((180f, 0.2f), ((float)Math.Round(stage.transform.localRotation.eulerAngles.y), stage.transform.localScale.x));
             Assert.Equal(new[] { stage }, PlayerData.Instance.activeMarkerObjects);
             Assert.Same(stage.GetComponent<ViewStateSelector>(), PlayerNetworkManager.Instance.visHandler.receivedVisibilityData["forest"].viewStateSelector);
+            // Vuforia going from DETECTED to TRACKED is one find: the stage is not placed twice.
+            Engine.Run(() => stage.transform.parent.GetComponent<Marker>().OnTrackableStateChanged(TrackableBehaviour.Status.DETECTED, TrackableBehaviour.Status.TRACKED));
+            Assert.Equal(1, stage.transform.parent.childCount);
+            Assert.Equal(new[] { stage }, PlayerData.Instance.activeMarkerObjects);
 
             Show("forest", false);
             Show("forest", true);
@@ -228,9 +233,53 @@ namespace Tests
             Transform holder = StageOn("party").transform;
             Assert.Equal("knight(Clone) 0.5,rogue(Clone) -1", string.Join(",", Enumerable.Range(0, holder.childCount).Select(holder.GetChild).Select(_t => _t.name + " " + _t.localPosition.x)));
             Assert.Equal(new[] { holder.gameObject }, PlayerData.Instance.activeMarkerObjects);
+            Engine.Run(() => holder.parent.GetComponent<PartyMarker>().OnTrackableStateChanged(TrackableBehaviour.Status.DETECTED, TrackableBehaviour.Status.TRACKED));
+            Assert.Equal(2, holder.childCount);
             Show("party", false);
             Until(() => holder.childCount == 0, 2f);
             Assert.Empty(PlayerData.Instance.activeMarkerObjects);
+        }
+
+        static void SendParty(int _conn, params string[] _bundleAndPrefab)
+        {
+            ArdentPartyDataMessage party = new ArdentPartyDataMessage();
+            party.playerCharacters.AddRange(_bundleAndPrefab.Select(_c => new PlayerCharacter { characterName = _c, assetBundleName = _c.Split('/')[0], prefabName = _c.Split('/')[1] }));
+            NetworkServer.SendToClient(_conn, NetworkSendCodes.PartyData, new PlayerPartyData { partyData = party.ToByteArray() });
+        }
+
+        [Fact]
+        public void ANewPartyGivesBackTheCharactersPlacedAndAMissingBundleIsReportedOnce()
+        {
+            int conn = PlayerInGame(_conn => SendParty(_conn, "heroes/knight"));
+            Show("party", true);
+            Until(() => Logged("Downloaded 1 Assetbundles"));
+            Show("party", false);
+            Engine.RunFor(1.2f);
+            Show("party", true);
+            Transform holder = StageOn("party").transform;
+            Assert.Equal(1, holder.childCount);
+
+            // The knight shows while the rogue's bundle downloads; the reload after it gives the knight back to its pool.
+            Show("party", false);
+            Engine.RunFor(1.2f);
+            SendParty(conn, "heroes/knight", "scoundrels/rogue");
+            Until(() => PlayerData.Instance.partyCharacters.Count == 2);
+            Show("party", true);
+            Until(() => Logged("Downloaded 2 Assetbundles"));
+            Show("party", false);
+            Engine.RunFor(1.2f);
+            Show("party", true);
+            Assert.Equal("knight(Clone),rogue(Clone)", string.Join(",", Enumerable.Range(0, holder.childCount).Select(_i => holder.GetChild(_i).name)));
+
+            // A bundle missing from storage is reported once, not fetched again and again.
+            Show("party", false);
+            Engine.RunFor(1.2f);
+            SendParty(conn, "heroes/knight", "ghosts/ghost");
+            Until(() => PlayerData.Instance.partyCharacters.Count == 2 && PlayerData.Instance.partyCharacters[1].prefabName == "ghost");
+            Show("party", true);
+            Until(() => Screen().Contains("Asset Bundle Download Failure"));
+            Engine.RunFor(2f);
+            Assert.Equal(3, Times("Downloading Player Character Asset Bundles"));
         }
 
         [Fact]

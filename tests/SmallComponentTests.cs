@@ -77,6 +77,14 @@ namespace Tests
 
             Assert.Equal(("DOC1", "42"), (doc.docID, doc.tabID));
             Assert.Equal(new[] { "Name", "Note", "Goblin", "\"Sneaky and quick\"", "Orc", "\"Big, slow\"" }, cells);
+
+            // A link without a tab gives the first tab.
+            WriteSheet("DOC1", "0", "Elf,Dwarf\r\n");
+            cells.Clear();
+            done = false;
+            sheets.StartCoroutine(sheets.GetSheetData(cells, Doc("https://docs.google.com/spreadsheets/d/DOC1/edit"), () => done = true));
+            Until(() => done);
+            Assert.Equal(new[] { "Elf", "Dwarf" }, cells);
         }
 
         [Fact]
@@ -85,8 +93,10 @@ namespace Tests
             WriteSheet("DOC1", "42", MonsterCsv);
             WriteSheet("DOC2", "7", "Elf,Dwarf\r\n");
             SheetsDownloader sheets = new GameObject("Sheets").AddComponent<SheetsDownloader>();
+            // A link that is not a sheet is skipped, and a tab is read past other query parameters.
+            sheets.sheetList.Add(Doc("https://example.com/files/monsters?id=7"));
             sheets.sheetList.Add(Doc("https://docs.google.com/spreadsheets/d/DOC1/edit#gid=42"));
-            sheets.sheetList.Add(Doc("https://docs.google.com/spreadsheets/d/DOC2/edit#gid=7"));
+            sheets.sheetList.Add(Doc("https://docs.google.com/spreadsheets/d/DOC2/edit?usp=sharing#gid=7"));
             List<string> cells = new List<string>();
             bool done = false;
             IEnumerator Fetch()

@@ -131,10 +131,6 @@ namespace Evleren.Core.Utils
         /// <returns></returns>
         public static Texture2D LoadImage(string _filePath, int _width, int _height, bool _checkExists)
         {
-            // Texture2D.LoadImage resizes the texture to the decoded image, so _width and _height
-            // only set the starting size.
-            Texture2D _texture = new Texture2D(_width, _height);
-
             // Paths with a URL scheme return null here; those sources have to go through
             // LoadDataFromURL.
             if (_filePath.Contains("://"))
@@ -156,6 +152,10 @@ namespace Evleren.Core.Utils
 
             byte[] _byteData = File.ReadAllBytes(_filePath);
 
+            // Texture2D.LoadImage resizes the texture to the decoded image, so _width and _height
+            // only set the starting size.
+            Texture2D _texture = new Texture2D(_width, _height);
+
             try
             {
                 _texture.LoadImage(_byteData);
@@ -176,10 +176,6 @@ namespace Evleren.Core.Utils
         /// <returns></returns>
         public static Texture2D LoadImage(string _filePath, bool _checkExists)
         {
-            // 2x2 is only a starting size, because LoadImage below replaces it with the decoded
-            // image's dimensions.
-            Texture2D _texture = new Texture2D(2, 2);
-
             if (_filePath.Contains("://"))
             {
                 Debug.LogError("Cannot download compressed files using this function. Instead use LoadDataFromURL");
@@ -196,6 +192,10 @@ namespace Evleren.Core.Utils
             }
 
             byte[] _byteData = File.ReadAllBytes(_filePath);
+
+            // 2x2 is only a starting size, because LoadImage below replaces it with the decoded
+            // image's dimensions.
+            Texture2D _texture = new Texture2D(2, 2);
 
             try
             {
@@ -342,10 +342,11 @@ namespace Evleren.Core.Utils
                 Debug.LogFormat("Trying to save session data at: {0}", _combinedFilePath);
                 // FileMode.Create truncates an existing file, so each save fully replaces the
                 // previous data.
-                FileStream fs = new FileStream(_combinedFilePath, FileMode.Create, FileAccess.Write);
-
-                fs.Write(_dataAsByteAray, 0, length);
-                fs.Close();
+                using (FileStream fs = new FileStream(_combinedFilePath, FileMode.Create, FileAccess.Write))
+                {
+                    fs.Write(_dataAsByteAray, 0, length);
+                    fs.Close();
+                }
             }
             catch (Exception e)
             {
@@ -383,10 +384,11 @@ namespace Evleren.Core.Utils
                 // file is read only up to _bufferSize bytes.
                 byte[] _data = new byte[_bufferSize];
 
-                FileStream fs = new FileStream(_combinedFilePath, FileMode.Open, FileAccess.Read);
-
-                fs.Read(_data, 0, _bufferSize);
-                fs.Close();
+                using (FileStream fs = new FileStream(_combinedFilePath, FileMode.Open, FileAccess.Read))
+                {
+                    fs.Read(_data, 0, _bufferSize);
+                    fs.Close();
+                }
 
                 return _data;
             }

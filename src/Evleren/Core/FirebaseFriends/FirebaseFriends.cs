@@ -460,6 +460,19 @@ namespace Evleren.Core.FirebaseFriends
             FirebaseStorage storage = FirebaseStorage.DefaultInstance;
             StorageReference targetStorageReference = storage.GetReferenceFromUrl(_targetURL);
 
+            // Both branches end here: the task output handler returns the task if all went well and null if not.
+            Action<Task> onDownloaded = task =>
+            {
+                if (TaskOutputHandlerGeneric(task) == null)
+                {
+                    _errorCallback.Invoke();
+                }
+                else
+                {
+                    _callbackFunction.Invoke();
+                }
+            };
+
             if (_monitorProgress)
             {
                 yield return targetStorageReference.GetFileAsync(_localTargetPath,
@@ -471,32 +484,11 @@ namespace Evleren.Core.FirebaseFriends
                        "Progress: {0}% of bytes transferred.",
                         (downloadPercentage).ToString("F2")));  //2 decimal places
                 })
-                ).ContinueWith(task =>
-                {
-                    if (TaskOutputHandlerGeneric(task) == null)
-                    {
-                        _errorCallback.Invoke();
-                    }
-                    else
-                    {
-                        _callbackFunction.Invoke();
-                    }
-                });
+                ).ContinueWith(onDownloaded);
             }
             else
             {
-                yield return targetStorageReference.GetFileAsync(_localTargetPath).ContinueWith(task =>
-                {
-                    //Task output handler returns task if all gucci and null if bad
-                    if (TaskOutputHandlerGeneric(task) == null)
-                    {
-                        _errorCallback.Invoke();
-                    }
-                    else
-                    {
-                        _callbackFunction.Invoke();
-                    }
-                });
+                yield return targetStorageReference.GetFileAsync(_localTargetPath).ContinueWith(onDownloaded);
             }
         }
 
@@ -508,6 +500,34 @@ namespace Evleren.Core.FirebaseFriends
         {
             FirebaseStorage storage = FirebaseStorage.DefaultInstance;
             StorageReference targetStorageReference = storage.GetReference(_targetStoragePath);
+
+            // Both branches end here.
+            Action<Task> onDownloaded = task =>
+            {
+                bool fileNotFound = false;
+
+                Task output = TaskOutputHandlerGeneric(task, (notFound) =>
+                {
+                    // Without a not-found callback a missing file counts as a failed download.
+                    fileNotFound = notFound && _fileNotFoundCallback != null;
+                    if (notFound && _fileNotFoundCallback != null)
+                    {
+                        _fileNotFoundCallback.Invoke(); 
+                    }
+                });
+
+                if (output == null && !fileNotFound)
+                {
+                    downloadPercentage = 0;
+                    Debug.Log("Download Failed");
+                    _errorCallback.Invoke();
+                }
+                else if (!fileNotFound)
+                {
+                    downloadPercentage = 0;
+                    _callbackFunction.Invoke();
+                }
+            };
 
             if (_monitorProgress)
             {
@@ -524,57 +544,11 @@ namespace Evleren.Core.FirebaseFriends
                         (downloadPercentage).ToString("F2")));  //2 decimal places
                     }
                 })
-                ).ContinueWith(task =>
-                {
-                    bool fileNotFound = false;
-
-                    Task output = TaskOutputHandlerGeneric(task, (notFound) =>
-                    {
-                        // Without a not-found callback a missing file counts as a failed download.
-                        fileNotFound = notFound && _fileNotFoundCallback != null;
-                        if (notFound && _fileNotFoundCallback != null)
-                        {
-                            _fileNotFoundCallback.Invoke(); 
-                        }
-                    });
-
-                    if (output == null && !fileNotFound)
-                    {
-                        downloadPercentage = 0;
-                        Debug.Log("Download Failed");
-                        _errorCallback.Invoke();
-                    }
-                    else if (!fileNotFound)
-                    {
-                        downloadPercentage = 0;
-                        _callbackFunction.Invoke();
-                    }
-                });
+                ).ContinueWith(onDownloaded);
             }
             else
             {
-                yield return targetStorageReference.GetFileAsync(_localTargetPath).ContinueWith(task =>
-                {
-                    //Task output handler returns task if all gucci and null if bad
-                    bool fileNotFound = false;
-                    Task output = TaskOutputHandlerGeneric(task, (notFound) =>
-                    {
-                        fileNotFound = notFound && _fileNotFoundCallback != null;
-                        if (fileNotFound)
-                        {
-                            _fileNotFoundCallback.Invoke();
-                        }
-                    });
-
-                    if (output != null)
-                    {
-                        _callbackFunction.Invoke();
-                    }
-                    else if (!fileNotFound)
-                    {
-                        _errorCallback.Invoke();
-                    }
-                });
+                yield return targetStorageReference.GetFileAsync(_localTargetPath).ContinueWith(onDownloaded);
             }
         }
 

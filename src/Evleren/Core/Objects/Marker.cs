@@ -27,8 +27,7 @@ namespace Evleren.Core.Objects
         private TrackableBehaviour m_trackableBehaviour;		            //Vuforia's marker behaviour object. Used to determine what is happening with the given object: found, lost, etc.  
         private Vector3 m_originalScale;                                    //Stored scale of the stage object eventually passed into the stage's viewstateselector for it to handle.
         /// <summary>
-        /// Cached on the first find, so later finds take the else branch; both branches register it
-        /// once the marker has visibility data.
+        /// Cached on the first find; each find registers it once the marker has visibility data.
         /// </summary>
         private ViewStateSelector m_viewData;                               //Instance of the selector pulled off the instance when found.
         private Coroutine m_poolerDelay;                                    //Delay in case marker is found again while trying to remove the object.
@@ -161,26 +160,17 @@ namespace Evleren.Core.Objects
                     Debug.LogErrorFormat("Unable to get ViewStateSelector from game object. Attempted Object: {0}. Marker Name: {1}", m_markerObjectInst.name, markerName);
                     return;
                 }
-
-                //If we don't have a marker stored, it means that a GM hasn't sent a state associated with the marker yet, so we have nothing to toggle
-                if (_visHandler.receivedVisibilityData.ContainsKey(markerName))
-                {
-                    // Registering the selector lets later network updates toggle this stage at once
-                    // (see ClientOnVisibilityUpdateData).
-                    _visHandler.receivedVisibilityData[markerName].viewStateSelector = m_viewData;
-
-                    VisibilityHandler.VisibilityStoredData _visStorage = _visHandler.receivedVisibilityData[markerName];
-                    // The current state is the stored entry at currentStateVisIndex.
-                    ChosenStageData _recievedVisData = _visStorage.stageVisibilityData[_visStorage.currentStateVisIndex];
-                    _visHandler.ToggleVisData(markerName, _recievedVisData);
-                }
             }
-            else if (_visHandler.receivedVisibilityData.ContainsKey(markerName))
+
+            //If we don't have a marker stored, it means that a GM hasn't sent a state associated with the marker yet, so we have nothing to toggle
+            if (_visHandler.receivedVisibilityData.ContainsKey(markerName))
             {
-                //When care about setting the viewstatedata properly here if we are GM, because all marker found should be related to states
+                // Registering the selector lets later network updates toggle this stage at once
+                // (see ClientOnVisibilityUpdateData); a first find may have come before any data.
+                _visHandler.receivedVisibilityData[markerName].viewStateSelector = m_viewData;
+
                 VisibilityHandler.VisibilityStoredData _visStorage = _visHandler.receivedVisibilityData[markerName];
-                // Registered here too, for a first find that came before any visibility data.
-                _visStorage.viewStateSelector = m_viewData;
+                // The current state is the stored entry at currentStateVisIndex.
                 ChosenStageData _recievedVisData = _visStorage.stageVisibilityData[_visStorage.currentStateVisIndex];
                 _visHandler.ToggleVisData(markerName, _recievedVisData);
             }

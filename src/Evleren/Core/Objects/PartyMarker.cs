@@ -111,12 +111,8 @@ namespace Evleren.Core.Objects
                 return;
             }
             ///Replacing other currently used party characters, the placed ones go back to their pools
-            for (int i = 0; i < m_instancedCharacters.Count; i++)
-            {
-                AppManager.Instance.objectPooler.ReturnToPool(m_characterPrefabs[i], m_instancedCharacters[i]);
-            }
+            ReturnInstancedCharacters();
             m_characterPrefabs.Clear();
-            m_instancedCharacters.Clear();
             foreach (var charData in PlayerData.Instance.partyCharacters)
             {
                 GameObject charPrefab = null;
@@ -212,10 +208,8 @@ namespace Evleren.Core.Objects
             m_poolerDelay = StartCoroutine(DelayCoroutine());
         }
 
-        private IEnumerator DelayCoroutine()
+        private void ReturnInstancedCharacters()
         {
-            yield return new WaitForSeconds(1f);
-
             //Clear instantiated list in PartyMarker object
             if (m_instancedCharacters.Count > 0)
             {
@@ -227,6 +221,13 @@ namespace Evleren.Core.Objects
                 }
                 m_instancedCharacters.Clear();
             }
+        }
+
+        private IEnumerator DelayCoroutine()
+        {
+            yield return new WaitForSeconds(1f);
+
+            ReturnInstancedCharacters();
 
             if (PlayerData.Instance.activeMarkerObjects.Contains(m_partyHolder))
             {

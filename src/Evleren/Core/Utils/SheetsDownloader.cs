@@ -37,23 +37,10 @@ namespace Evleren.Core.Utils
 
         void ParseLinks()
         {
+            // A link that is not a sheet leaves only its own entry unparsed.
             foreach (DocData doc in sheetList)
             {
-                string[] _splitUrl = doc.link.Split('/');
-
-                if (!_splitUrl.Contains("spreadsheets"))
-                {
-                    Debug.LogErrorFormat("Given link is not a google spreadsheet. Skipping it. Sheet name: {0}", doc.sheetName);
-                    // Only this entry is left unparsed; the later entries in sheetList are still parsed.
-                    continue;
-                }
-
-                int count = _splitUrl.Length - 1;
-                // The second-to-last segment is the document ID, and the number after "gid=" in
-                // the last segment is the tab. ".../spreadsheets/d/ABC/edit#gid=42" gives docID
-                // "ABC" and tabID "42". A last segment without "gid=" gives no tab (the first one).
-                doc.docID = _splitUrl[count - 1];
-                doc.tabID = Regex.Match(_splitUrl[count], @"gid=(\d+)").Groups[1].Value;
+                ParseLink(doc);
             }
         }
 
@@ -68,6 +55,9 @@ namespace Evleren.Core.Utils
             }
 
             int count = _splitUrl.Length - 1;
+            // The second-to-last segment is the document ID, and the number after "gid=" in
+            // the last segment is the tab. ".../spreadsheets/d/ABC/edit#gid=42" gives docID
+            // "ABC" and tabID "42". A last segment without "gid=" gives no tab (the first one).
             _docToParse.docID = _splitUrl[count - 1];
             _docToParse.tabID = Regex.Match(_splitUrl[count], @"gid=(\d+)").Groups[1].Value;
         }

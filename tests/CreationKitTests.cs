@@ -80,7 +80,7 @@ namespace Tests
 
         #endregion
 
-        #region Issue 10: opening, campaigns, sessions, unsaved changes
+        #region Opening, campaigns, sessions, unsaved changes
 
         [Fact]
         public void TheKitOpensEmptyWhenNothingIsStoredExitsToItsMenuAndAFailedDownloadReloadsTheMenu()
@@ -256,7 +256,7 @@ namespace Tests
 
         #endregion
 
-        #region Issue 11: encounters, viewable states, tags, markers
+        #region Encounters, viewable states, tags, markers
 
         [Fact]
         public void EncountersComeFromTheSheetsBundlesAndAreSavedReopenedAndRemoved()

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The GM's control screen with a player in the game (issue 14), and the GM's side of messages and rejoining (issue 13).</summary>
+    /// <summary>The GM's control screen with a player in the game, and the GM's side of messages and rejoining.</summary>
     public class GMControlTests : SessionWorld
     {
         NetworkClient m_ayla;

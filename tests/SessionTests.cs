@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Hosting, the lobbies and the start (issue 12); the player's AR view, party, messages and leaving (issue 13).</summary>
+    /// <summary>Hosting, the lobbies and the start; the player's AR view, party, messages and leaving.</summary>
     public class SessionTests : SessionWorld
     {
         static bool Loaded(string _scene) => SceneManager.GetSceneByName(_scene).isLoaded;
@@ -25,7 +25,7 @@ namespace Tests
 
         static string Screen() => Example.Program.Screen();
 
-        #region Issue 12: hosting, lobbies, start
+        #region Hosting, lobbies, start
 
         [Fact]
         public void TheGmHostsAChosenSessionAndListsThePlayersWhoJoin()
@@ -159,7 +159,7 @@ namespace Tests
 
         #endregion
 
-        #region Issue 13: the player's AR view, party, messages, leaving
+        #region The player's AR view, party, messages, leaving
 
         static void SendState(int _conn, string _name, VisState _state, int _index, string _marker, float _rotation, string _info, params int[] _interactables)
         {

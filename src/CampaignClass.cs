@@ -100,7 +100,7 @@ public class CampaignClass
         byte[] allData = new byte[stream.Length * 3];
         ByteWrap byteWrapper = new ByteWrap(allData);
 
-        byteWrapper.SetSInt(20190211);//version number
+        byteWrapper.SetSInt(CampaignManager.saveVersionDate);
 
         byteWrapper.SetCharArray(CampaignName.ToCharArray());
         byteWrapper.SetCharArray(CampaignDescription.ToCharArray());

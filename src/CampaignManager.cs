@@ -16,6 +16,7 @@ using System.Runtime.Serialization;
 using UnityEngine.SceneManagement;
 using System.Text;
 using Evleren.Ardent.Data;
+using Evleren.Core.Assets;
 
 /// <summary>
 /// The CampaignManager manages all creation and editing of campaign data. Note that all "data" is automatically saved to the local machine
@@ -636,7 +637,7 @@ public class CampaignManager : MonoBehaviour
     {
         CleanUp();
         SceneManager.UnloadSceneAsync(4);
-        SceneManager.LoadScene(5, LoadSceneMode.Additive);
+        SceneManager.LoadScene((int)AppScene.CreationKit, LoadSceneMode.Additive);
     }
 
     /// <summary>

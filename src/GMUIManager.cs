@@ -91,7 +91,7 @@ public class GMUIManager : UIController
     private void Start()
     {
         CreatePlayerData();
-        EnableMenuElement(0);
+        EnableMenuElement((int)VisState.e_Approach);
 
         welcomeText.text = GMData.Instance.sessionInit.currentSessionData.sessionName;
 
@@ -208,13 +208,13 @@ public class GMUIManager : UIController
         {
             if (GMData.Instance.currentStageTransform.viewData.Count == 0)
             {
-                EnableMenuElement(2);
+                EnableMenuElement((int)VisState.e_Reveal);
 
                 revealDrop.UpdateViewState();
             }
             else
             {
-                EnableMenuElement(1);
+                EnableMenuElement((int)VisState.e_View);
 
                 viewDrop.UpdateViewState();
             }

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 using Evleren.Core;
+using Evleren.Core.Assets;
 using Evleren.Core.Utils;
 using Evleren.Core.FirebaseFriends;
 using Evleren.Core.FirebaseFriends.Data;
@@ -49,7 +50,7 @@ public class MenuUIController : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        EnableMenuElement(4);
+        EnableMenuElement((int)UnityMenus.SignUpIn);
         Screen.orientation = ScreenOrientation.Portrait;
     }
     #endregion
@@ -104,7 +105,7 @@ public class MenuUIController : MonoBehaviour
         }
         else
         {
-            EnableMenuElement(2);
+            EnableMenuElement((int)MenuElements.LobbyPanel);
             IsGM(false);
         }
     }
@@ -133,13 +134,13 @@ public class MenuUIController : MonoBehaviour
         {
             Debug.LogError("Failed to send Session Data to players");
             Evleren.Core.Networking.GMNetworkManager.Instance.Cleanup();
-            EnableMenuElement(0);
+            EnableMenuElement((int)UnityMenus.MainMenu);
             return;
         }
         else
         { 
-            SceneManager.UnloadSceneAsync(1);
-            SceneManager.LoadScene(3, LoadSceneMode.Additive);
+            SceneManager.UnloadSceneAsync((int)AppScene.Menu);
+            SceneManager.LoadScene((int)AppScene.Game, LoadSceneMode.Additive);
         }
 
         if (AppManager.Instance.fmodSoundManager.ambientMaster != null)

@@ -29,7 +29,7 @@ public class Session
             formatter.Serialize(Request, this);
             byte[] array = new byte[Request.Length * 3];
             ByteWrap byteWrap = new ByteWrap(array);
-            byteWrap.SetSInt(20190211);
+            byteWrap.SetSInt(CampaignManager.saveVersionDate);
             byteWrap.SetCharArray(this.imageTargetName.ToCharArray());
             byteWrap.SetCharArray(this.name.ToCharArray());
             byteWrap.SetCharArray(this.prefabUsed.ToCharArray());
@@ -258,7 +258,7 @@ public class Session
         formatter.Serialize(Request, this);
         byte[] array = new byte[Request.Length * 3];
         ByteWrap byteWrap = new ByteWrap(array);
-        byteWrap.SetSInt(20190211);
+        byteWrap.SetSInt(CampaignManager.saveVersionDate);
         byteWrap.SetCharArray(this.sessionName.ToCharArray());
         byteWrap.SetCharArray(this.sessionDescription.ToCharArray());
         byteWrap.SetSInt(GetStageTransforms().Count);

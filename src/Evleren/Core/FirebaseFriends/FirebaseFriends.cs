@@ -130,7 +130,7 @@ namespace Evleren.Core.FirebaseFriends
             {
                 // Check if the exception is due to a missing file
                 StorageException storageException = task.Exception.InnerExceptions[0] as StorageException;
-                if (storageException != null && storageException.ErrorCode == -13010)
+                if (storageException != null && storageException.ErrorCode == StorageException.ErrorObjectNotFound)
                 {
                     if (_fileNotFoundCallback != null)
                     {

@@ -1371,7 +1371,7 @@ public class CampaignManager : MonoBehaviour
             }
             else
             {
-                var layoutelement = tempButton.gameObject.AddComponent<LayoutElement>();
+                tempButton.gameObject.AddComponent<LayoutElement>();
             }
             m_stageTransformScrollButtons.Add(tempButton);
         }
@@ -1747,9 +1747,6 @@ public class CampaignManager : MonoBehaviour
 
 
 
-            var currentIndex = selectedStageData.IndexOf(stageData);
-            var currentMax = selectedStageData.Count;
-
             tempButton.onClick.AddListener((() =>
             {
                 LoadViewableStateToEdit(stageData);
@@ -1927,9 +1924,7 @@ public class CampaignManager : MonoBehaviour
 
     private void ToggleSelectedViewableState(bool _isOn)
     {
-        var _childIndex = m_currentEditedStage.chosenIndex;
-
-        ToggleSelectedViewableState(_childIndex, _isOn);
+        ToggleSelectedViewableState(m_currentEditedStage.chosenIndex, _isOn);
     }
 
     /// <summary>
@@ -2098,7 +2093,7 @@ public class CampaignManager : MonoBehaviour
 
         var byteWrap = new ByteWrap(temp);
 
-        try { var versionData = byteWrap.GetSInt(); }
+        try { byteWrap.GetSInt(); }
         catch (Exception e)
         {
             // Cache reset because of incompatability of current loaded data with save data

@@ -31,10 +31,7 @@ public class DownloadManager : MonoBehaviour
 
     public void BeginDownloadProcess(string _asset)
     {
-        List<string> toSend;
-        var list = new List<string>(); list.Add(_asset);
-        toSend = list;
-        BeginDownloadProcess(toSend);
+        BeginDownloadProcess(new List<string> { _asset });
 
         //Reset the debug text to show the first one.
         m_currentLoader.currentIndex = 0;

@@ -92,7 +92,7 @@ public class LoadingBar : MonoBehaviour
             var loadingImage = bar.GetComponentsInChildren<Image>()[1];
             loadingImage.fillAmount = 0;
             var text = bar.GetComponentInChildren<Text>();
-            text.text = $"{0}%";
+            text.text = "0%";
 
             var barData = new LoadingBarData
             {

@@ -24,11 +24,11 @@ public class Session
 
         public byte[] ToByteArray()
         {
-            System.IO.Stream Request = new System.IO.MemoryStream();
+            System.IO.Stream stream = new System.IO.MemoryStream();
             IFormatter formatter = new BinaryFormatter();
-            formatter.Serialize(Request, this);
-            byte[] array = new byte[Request.Length * 3];
-            ByteWrap byteWrap = new ByteWrap(array);
+            formatter.Serialize(stream, this);
+            byte[] allData = new byte[stream.Length * 3];
+            ByteWrap byteWrap = new ByteWrap(allData);
             byteWrap.SetSInt(CampaignManager.saveVersionDate);
             byteWrap.SetCharArray(this.imageTargetName.ToCharArray());
             byteWrap.SetCharArray(this.name.ToCharArray());
@@ -37,36 +37,36 @@ public class Session
             byteWrap.SetCharArray(this.imageTargetName.ToCharArray());
             byteWrap.SetCharArray(this.datasetName.ToCharArray());
             byteWrap.SetSInt(this.tags.Count);
-            foreach (Tag current in this.tags)
+            foreach (Tag tag in this.tags)
             {
-                byteWrap.JoinByteArray(current.ToByteArray());
+                byteWrap.JoinByteArray(tag.ToByteArray());
             }
             byteWrap.SetSInt(this.approachData.Count);
-            foreach (ChosenStageData current2 in this.approachData)
+            foreach (ChosenStageData stateData in this.approachData)
             {
-                byteWrap.JoinByteArray(current2.ToByteArray());
+                byteWrap.JoinByteArray(stateData.ToByteArray());
             }
             byteWrap.SetSInt(this.viewData.Count);
-            foreach (ChosenStageData current3 in this.viewData)
+            foreach (ChosenStageData stateData in this.viewData)
             {
-                byteWrap.JoinByteArray(current3.ToByteArray());
+                byteWrap.JoinByteArray(stateData.ToByteArray());
             }
             byteWrap.SetSInt(this.revealData.Count);
-            foreach (ChosenStageData current4 in this.revealData)
+            foreach (ChosenStageData stateData in this.revealData)
             {
-                byteWrap.JoinByteArray(current4.ToByteArray());
+                byteWrap.JoinByteArray(stateData.ToByteArray());
             }
             byteWrap.SetSInt(this.resolveData.Count);
-            foreach (ChosenStageData current5 in this.resolveData)
+            foreach (ChosenStageData stateData in this.resolveData)
             {
-                byteWrap.JoinByteArray(current5.ToByteArray());
+                byteWrap.JoinByteArray(stateData.ToByteArray());
             }
-            byte[] array2 = new byte[byteWrap.CurrentIndex()];
+            byte[] exactSized = new byte[byteWrap.CurrentIndex()];
             for (int i = 0; i < byteWrap.CurrentIndex(); i++)
             {
-                array2[i] = array[i];
+                exactSized[i] = allData[i];
             }
-            return array2;
+            return exactSized;
         }
         public void InitilizeFromByteArray(byte[] _viewStateData)
         {
@@ -76,44 +76,44 @@ public class Session
             this.revealData.Clear();
             this.resolveData.Clear();
             ByteWrap byteWrap = new ByteWrap(_viewStateData);
-            int sInt = byteWrap.GetSInt();
-            string text = new string(byteWrap.GetCharArray());
+            byteWrap.GetSInt();
+            // The image target's name comes first and again after the prefab's bundle.
+            byteWrap.GetCharArray();
             this.name = new string(byteWrap.GetCharArray());
             this.prefabUsed = new string(byteWrap.GetCharArray());
             this.assetBundleUsed = new string(byteWrap.GetCharArray());
             this.imageTargetName = new string(byteWrap.GetCharArray());
             this.datasetName = new string(byteWrap.GetCharArray());
-            int num2 = 0;
-            num2 = byteWrap.GetSInt();
-            for (int i = 0; i < num2; i++)
+            int count = byteWrap.GetSInt();
+            for (int i = 0; i < count; i++)
             {
                 Tag tag = new Tag();
                 tag.InitilizeFromByteArray(byteWrap.GetByteArray());
                 this.tags.Add(tag);
             }
-            num2 = byteWrap.GetSInt();
-            for (int i = 0; i < num2; i++)
+            count = byteWrap.GetSInt();
+            for (int i = 0; i < count; i++)
             {
                 ChosenStageData chosenStageData = new ChosenStageData();
                 chosenStageData.InitilizeFromByteArray(byteWrap.GetByteArray());
                 this.approachData.Add(chosenStageData);
             }
-            num2 = byteWrap.GetSInt();
-            for (int i = 0; i < num2; i++)
+            count = byteWrap.GetSInt();
+            for (int i = 0; i < count; i++)
             {
                 ChosenStageData chosenStageData = new ChosenStageData();
                 chosenStageData.InitilizeFromByteArray(byteWrap.GetByteArray());
                 this.viewData.Add(chosenStageData);
             }
-            num2 = byteWrap.GetSInt();
-            for (int i = 0; i < num2; i++)
+            count = byteWrap.GetSInt();
+            for (int i = 0; i < count; i++)
             {
                 ChosenStageData chosenStageData = new ChosenStageData();
                 chosenStageData.InitilizeFromByteArray(byteWrap.GetByteArray());
                 this.revealData.Add(chosenStageData);
             }
-            num2 = byteWrap.GetSInt();
-            for (int i = 0; i < num2; i++)
+            count = byteWrap.GetSInt();
+            for (int i = 0; i < count; i++)
             {
                 ChosenStageData chosenStageData = new ChosenStageData();
                 chosenStageData.InitilizeFromByteArray(byteWrap.GetByteArray());
@@ -253,27 +253,27 @@ public class Session
 
     public byte[] ToByteArray()
     {
-        System.IO.Stream Request = new System.IO.MemoryStream();
+        System.IO.Stream stream = new System.IO.MemoryStream();
         IFormatter formatter = new BinaryFormatter();
-        formatter.Serialize(Request, this);
-        byte[] array = new byte[Request.Length * 3];
-        ByteWrap byteWrap = new ByteWrap(array);
+        formatter.Serialize(stream, this);
+        byte[] allData = new byte[stream.Length * 3];
+        ByteWrap byteWrap = new ByteWrap(allData);
         byteWrap.SetSInt(CampaignManager.saveVersionDate);
         byteWrap.SetCharArray(this.sessionName.ToCharArray());
         byteWrap.SetCharArray(this.sessionDescription.ToCharArray());
         byteWrap.SetSInt(GetStageTransforms().Count);
-        foreach (string current in GetStageTransforms().Keys)
+        foreach (string markerName in GetStageTransforms().Keys)
         {
-                StageTransform allStates = GetStageTransforms()[current];
+                StageTransform allStates = GetStageTransforms()[markerName];
                 byteWrap.JoinByteArray(allStates.ToByteArray());            
         }
-        byte[] array2 = new byte[byteWrap.CurrentIndex()];
+        byte[] exactSized = new byte[byteWrap.CurrentIndex()];
         for (int i = 0; i < byteWrap.CurrentIndex(); i++)
         {
-              array2[i] = array[i];
+              exactSized[i] = allData[i];
          }
 
-        return array2;
+        return exactSized;
     }
 
     public void InitilizeFromByteArray(byte[] _viewStateData)
@@ -282,7 +282,7 @@ public class Session
 
         try
         {
-            int sInt = byteWrap.GetSInt();
+            byteWrap.GetSInt();
         }
         catch(System.Exception e)
         {
@@ -294,9 +294,8 @@ public class Session
         this.sessionDescription = new string(byteWrap.GetCharArray());
 
         storedStageTransform.Clear();
-        int num = 0;
-        num = byteWrap.GetSInt();
-        for (int i = 0; i < num; i++)
+        int count = byteWrap.GetSInt();
+        for (int i = 0; i < count; i++)
         {  
              StageTransform stageTransform = new StageTransform();             
              stageTransform.InitilizeFromByteArray(byteWrap.GetByteArray());            

@@ -726,8 +726,7 @@ namespace Evleren.Core.FirebaseFriends
 
         public static IEnumerator SendPasswordReset(string _email, Action _onSuccess, Action _onFail)
         {
-            string emailAddress = _email;
-            yield return auth.SendPasswordResetEmailAsync(emailAddress).ContinueWith(task =>
+            yield return auth.SendPasswordResetEmailAsync(_email).ContinueWith(task =>
             {
                 if (task.IsCanceled)
                 {

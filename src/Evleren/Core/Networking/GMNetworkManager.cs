@@ -122,7 +122,6 @@ namespace Evleren.Core.Networking
             isInGame = false;
             isBroadcasting = false;
 
-            int sceneCount = SceneManager.sceneCount;
             Scene gmControl = SceneManager.GetSceneByName("GMControl");
             Scene menu = SceneManager.GetSceneByName("MobileMenu");
 

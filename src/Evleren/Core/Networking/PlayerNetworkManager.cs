@@ -319,15 +319,15 @@ namespace Evleren.Core.Networking
             netClient.RegisterHandler(MsgType.Error, ClientOnError);
 
             //Ardent data messaging
-            netClient.RegisterHandler((short)NetworkSendCodes.VisibilityUpdate, ClientOnVisibilityUpdateData);
-            netClient.RegisterHandler((short)NetworkSendCodes.SessionData, ClientOnSessionData);
-            netClient.RegisterHandler((short)NetworkSendCodes.ArdentMessageData, ClientOnArdentMessageData);
+            netClient.RegisterHandler(NetworkSendCodes.VisibilityUpdate, ClientOnVisibilityUpdateData);
+            netClient.RegisterHandler(NetworkSendCodes.SessionData, ClientOnSessionData);
+            netClient.RegisterHandler(NetworkSendCodes.ArdentMessageData, ClientOnArdentMessageData);
 
             //Party Information
-            netClient.RegisterHandler((short)NetworkSendCodes.PartyData, ClientRecievedPartyInfo);
+            netClient.RegisterHandler(NetworkSendCodes.PartyData, ClientRecievedPartyInfo);
 
             //Old State Information
-            netClient.RegisterHandler((short)NetworkSendCodes.PreviousVisData, ClientOnRecievedOldData);
+            netClient.RegisterHandler(NetworkSendCodes.PreviousVisData, ClientOnRecievedOldData);
 
             // Connect returns at once; ClientOnConnect or ClientOnError runs later when the
             // attempt finishes.
@@ -349,7 +349,7 @@ namespace Evleren.Core.Networking
             ClientInfo _cInfo = new ClientInfo();
             _cInfo.clientName = AppManager.Instance.playerName;
             _cInfo.firebaseId = FirebaseFriends.FirebaseFriends.user.UserId;
-            netClient.Send((short)NetworkSendCodes.ClientInfo, _cInfo);
+            netClient.Send(NetworkSendCodes.ClientInfo, _cInfo);
             DataStorage.Instance.SendCharToGM();
             MenuUIController.Instance.EnableMenuElement((int)MenuUIController.MenuElements.SelectRole);
         }
@@ -371,7 +371,7 @@ namespace Evleren.Core.Networking
             };
 
             Debug.LogFormat("Send character data. Char Name: {0}. Asset Bundle: {1}. Prefab Name: {2}.", _toSend.characterName, _toSend.assetBundleName, _toSend.prefabName);
-            netClient.Send((short)NetworkSendCodes.CharData, _dataToSend);
+            netClient.Send(NetworkSendCodes.CharData, _dataToSend);
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Evleren.Core.Networking
             // The message goes out as bytes under the same ArdentMessageData type that
             // ClientOnArdentMessageData reads when the host replies.
             _messageData.ardentMessage = _ardentMessage.ToByteArray();
-            netClient.Send((short)NetworkSendCodes.ArdentMessageData, _messageData);
+            netClient.Send(NetworkSendCodes.ArdentMessageData, _messageData);
         }
 
         /// <summary>

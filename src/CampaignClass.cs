@@ -72,9 +72,9 @@ public class CampaignClass
 
     public Session GetSession(Session _toFind)
     {
-        Session x = null;
-        m_sessionList.TryGetValue(_toFind.sessionName, out x);
-        return x;
+        Session session = null;
+        m_sessionList.TryGetValue(_toFind.sessionName, out session);
+        return session;
     }
 
     public Dictionary<string, Session> GetSessionList()
@@ -84,8 +84,8 @@ public class CampaignClass
     
     public void OverwriteSessionData(Session _session)
     {
-        Session x = null;
-        if (m_sessionList.TryGetValue(_session.sessionName, out x))
+        Session existing = null;
+        if (m_sessionList.TryGetValue(_session.sessionName, out existing))
         {
             m_sessionList[_session.sessionName] = _session;
         }

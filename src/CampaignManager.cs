@@ -2034,14 +2034,14 @@ public class CampaignManager : MonoBehaviour
             return;
         }
 
-        var byteWrap = _sessionToSave.ToByteArray();
-        CoreFileIO.SaveBinaryFile(_filePath, _fileName, byteWrap);
+        var sessionBytes = _sessionToSave.ToByteArray();
+        CoreFileIO.SaveBinaryFile(_filePath, _fileName, sessionBytes);
 
         if (isSessionUploading == false)
         {
             var guidFileName = string.Format("{0}.bin", DateTime.Now.Ticks);
             guidFileName = "SessionFolder/" + guidFileName;
-            CoreFileIO.SaveBinaryFile(_filePath, guidFileName, byteWrap);
+            CoreFileIO.SaveBinaryFile(_filePath, guidFileName, sessionBytes);
 
             StartCoroutine(FirebaseFriends.SetValueOfDatabase(_sessionToSave.sessionName,
                     new string[]

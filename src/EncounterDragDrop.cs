@@ -76,10 +76,10 @@ public class EncounterDragDrop : MonoBehaviour
 
             Debug.Log(m_stageTransToChange.imageTargetName);
 
-            string path = Path.GetFileNameWithoutExtension(m_stageTransToChange.prefabUsed);
+            string prefabName = Path.GetFileNameWithoutExtension(m_stageTransToChange.prefabUsed);
             string parsedDS = Path.GetFileNameWithoutExtension(m_stageTransToChange.datasetName);
 
-            m_stageTransToChange.prefabUsed = path;
+            m_stageTransToChange.prefabUsed = prefabName;
             m_stageTransToChange.datasetName = parsedDS;
 
 			campaignManager.currentSession.CreateStage(_imageTarget, m_stageTransToChange);

@@ -179,8 +179,8 @@ public class GMUIManager : UIController
             //Add listeners to prefab (retain button functionality in creation kit)
             m_instantiatedPlayerDisplays.Add(playerInfo);
 
-            Button m_displayButton = playerInfo.GetComponentInChildren<Button>();
-            m_displayButton.onClick.AddListener(() => 
+            Button displayButton = playerInfo.GetComponentInChildren<Button>();
+            displayButton.onClick.AddListener(() => 
             {
                 GMNetworkManager.Instance.SendVisibilityUpdate(vis.IP, markerDisplay.sprite.name, currentStageData);
             });

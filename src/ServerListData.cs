@@ -5,7 +5,7 @@ using System.Text;
 
 public class ServerListData : MonoBehaviour
 {
-    public ServerInformation nSI;
+    public ServerInformation serverInfo;
     Text textComp;
 
     [HideInInspector]
@@ -22,7 +22,7 @@ public class ServerListData : MonoBehaviour
     public void UpdateData()
     {
         StringBuilder serverNameBuilder = new StringBuilder();
-        foreach (char c in nSI.hostName)
+        foreach (char c in serverInfo.hostName)
         {
             serverNameBuilder.Append(c, 1);
         }
@@ -30,19 +30,19 @@ public class ServerListData : MonoBehaviour
         m_serverName = serverNameBuilder.ToString();
 
         StringBuilder serverIPBuilder = new StringBuilder();
-        foreach (char c in nSI.hostIp)
+        foreach (char c in serverInfo.hostIp)
         {
             serverIPBuilder.Append(c, 1);
         }
 
         m_serverIP = serverIPBuilder.ToString();
 
-        textComp.text = m_serverName + '\n' + m_serverIP + '\n' + "Max Players: " + nSI.maxPlayers;
+        textComp.text = m_serverName + '\n' + m_serverIP + '\n' + "Max Players: " + serverInfo.maxPlayers;
     }
 
     public void JoinServer()
     {
-        PlayerNetworkManager.Instance.JoinHost(nSI);
+        PlayerNetworkManager.Instance.JoinHost(serverInfo);
         Debug.Log("Joining Server: " + m_serverName);
     }
 }

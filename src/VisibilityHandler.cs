@@ -130,22 +130,22 @@ public class VisibilityHandler : MonoBehaviour
         }
 
         //Loading in viewselector and toggling visibility
-        ViewStateSelector vSS = null;
+        ViewStateSelector viewStateSelector = null;
         VisibilityStoredData storedData;
         if (receivedVisibilityData.TryGetValue(_markerID, out storedData))
         {
-            vSS = storedData.viewStateSelector;
+            viewStateSelector = storedData.viewStateSelector;
         }
 
-        if (vSS == null)
+        if (viewStateSelector == null)
         {
             Debug.LogErrorFormat("Couldn't find ViewStateSelector. It's likely not been seen by the user yet. MarkerID: {0}.", _markerID);
             return;
         }
 
         ///This has Parent function calls 
-        vSS.ToggleVisData(_data.myState, _data.chosenIndex, _data.interactableIndexes);
-        vSS.gameObject.transform.localRotation = Quaternion.Euler(new Vector3(0f,180f + _data.stateRotation, 0f));
+        viewStateSelector.ToggleVisData(_data.myState, _data.chosenIndex, _data.interactableIndexes);
+        viewStateSelector.gameObject.transform.localRotation = Quaternion.Euler(new Vector3(0f,180f + _data.stateRotation, 0f));
 
         if (PlayerUIController.Instance != null)
         {

@@ -93,7 +93,7 @@ namespace Tests
         {
             byte[] buffer = new byte[2 + 6 + 4];
             ByteWrap wrap = new ByteWrap(buffer);
-            wrap.setChar('é');
+            wrap.SetChar('é');
             wrap.SetCharArray("ab".ToCharArray());
             wrap.JoinByteArray(new byte[0]);
             Assert.Equal(buffer.Length, wrap.CurrentIndex());

@@ -700,9 +700,9 @@ namespace Evleren.Core.FirebaseFriends
         //writes the error to the feedback entry of the current user
         public static void RunTransactionUserError(string _error)
         {
-            var fHDatabaseReference = CreateDatabaseReference("feedback" + "/" + user.UserId);
+            var feedbackReference = CreateDatabaseReference("feedback" + "/" + user.UserId);
 
-            fHDatabaseReference.RunTransaction(mutableData =>
+            feedbackReference.RunTransaction(mutableData =>
             {
                 mutableData.Value = _error;
                 Debug.Log("Added feeedback");

@@ -22,7 +22,6 @@ using Firebase.Database;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using Vuforia;
-using DataStorage = Evleren.Core.Data.PlayerData;
 
 
 namespace Evleren.Core.Networking
@@ -134,7 +133,7 @@ namespace Evleren.Core.Networking
             {
                 // While session data is downloading, the remaining hosts are not decayed on this
                 // pass, but the loop is still rescheduled below.
-                if (DataStorage.Instance.sessionInit.isDownloading) break;
+                if (PlayerData.Instance.sessionInit.isDownloading) break;
                 if(knownHosts[i].ServerDecay())
                 {
                     knownAddresses.Remove(knownHosts[i].hostIp);
@@ -159,17 +158,17 @@ namespace Evleren.Core.Networking
         {
             // The payload is read by position as port, max players, host name and hash; for
             // example "7777,4,Host,h1" gives port 7777 and 4 players.
-            var temp = data.Split(',').ToList<String>();
+            var broadcastFields = data.Split(',').ToList<String>();
             int _parsedPort, _parsedMaxPlayers;
             // Checks the field count and the same two integer fields that BroadcastData reads with
             // int.Parse and index 3, so its constructor cannot throw on a payload that passes
             // here.
-            if (temp.Count < 4 || !int.TryParse(temp[0], out _parsedPort) || !int.TryParse(temp[1], out _parsedMaxPlayers))
+            if (broadcastFields.Count < 4 || !int.TryParse(broadcastFields[0], out _parsedPort) || !int.TryParse(broadcastFields[1], out _parsedMaxPlayers))
             {
                 Debug.LogWarningFormat("Ignoring malformed broadcast from {0}", fromAddress);
                 return;
             }
-            BroadcastData _bdData = new BroadcastData(temp);
+            BroadcastData _bdData = new BroadcastData(broadcastFields);
 
             // Hosts are keyed by sender address, so repeated broadcasts from one machine refresh a
             // single entry.
@@ -291,7 +290,7 @@ namespace Evleren.Core.Networking
 
             foreach (ServerInformation _loopedHosts in knownHosts)
             {
-                GameObject _instHInfo = Instantiate(DataStorage.Instance.hostInfoPrefab, _lookForParent.transform);
+                GameObject _instHInfo = Instantiate(PlayerData.Instance.hostInfoPrefab, _lookForParent.transform);
                 Button _hostButton = _instHInfo.GetComponent<Button>();
                 Text _hostText = _hostButton.GetComponentInChildren<Text>();
                 // Shows the host name and max players; joining passes the whole ServerInformation,
@@ -350,7 +349,7 @@ namespace Evleren.Core.Networking
             _cInfo.clientName = AppManager.Instance.playerName;
             _cInfo.firebaseId = FirebaseFriends.FirebaseFriends.user.UserId;
             netClient.Send(NetworkSendCodes.ClientInfo, _cInfo);
-            DataStorage.Instance.SendCharToGM();
+            PlayerData.Instance.SendCharToGM();
             MenuUIController.Instance.EnableMenuElement((int)MenuUIController.MenuElements.SelectRole);
         }
 
@@ -493,7 +492,7 @@ namespace Evleren.Core.Networking
             SceneManager.UnloadSceneAsync((int)AppManager.SceneNames.PlayerData);
 
             SceneManager.LoadScene("PlayerARView", LoadSceneMode.Additive);
-            StartCoroutine(DataStorage.Instance.InitSessionData());
+            StartCoroutine(PlayerData.Instance.InitSessionData());
 
             // Set here, so from now on visibility updates are applied and broadcasts no longer
             // redraw the lobby.

@@ -184,14 +184,14 @@ namespace Evleren.Core.Objects
         {
             int offsetMult = 1;
             //if odd set to zero
-            int offsetBool = m_characterPrefabs.Count % 2 == 0 ? 1 : 0;
+            int evenCountOffset = m_characterPrefabs.Count % 2 == 0 ? 1 : 0;
             //Just Instance, No mask. That is already baked in.
             for (int i = 0; i < m_characterPrefabs.Count; i++)
             {
                 GameObject tempInst = AppManager.Instance.objectPooler.GetPrefabInstance(m_characterPrefabs[i], false);
                 m_instancedCharacters.Add(tempInst);
                 tempInst.transform.SetParent(m_partyHolder.transform, true);
-                tempInst.transform.localPosition = new Vector3((playerOffset) * (i + offsetBool) * offsetMult, 0f, 0f);
+                tempInst.transform.localPosition = new Vector3((playerOffset) * (i + evenCountOffset) * offsetMult, 0f, 0f);
                 tempInst.transform.rotation = Quaternion.Euler(new Vector3(0, 180f, 0));
                 offsetMult *= -1;
                 tempInst.transform.localScale = Vector3.one;

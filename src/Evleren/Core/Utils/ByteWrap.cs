@@ -10,10 +10,10 @@ namespace Evleren.Core.Utils
         /// <summary>
         /// Constructor that takes as input, the byte[] buffer.  
         /// </summary>
-        /// <param name="_aD"></param>
-        public ByteWrap(byte[] _aD)
+        /// <param name="_arrayData"></param>
+        public ByteWrap(byte[] _arrayData)
         {
-            m_arrayData = _aD;
+            m_arrayData = _arrayData;
             m_arrayIndex = 0;
         }
 
@@ -43,16 +43,16 @@ namespace Evleren.Core.Utils
             // need at least 4 bytes to store array size ( u32 )
             if (m_arrayIndex <= (m_arrayData.Length - 4))
             {
-                int iLen = GetSInt();
+                int length = GetSInt();
 
-                if (iLen < 0 || iLen > (m_arrayData.Length - m_arrayIndex))
+                if (length < 0 || length > (m_arrayData.Length - m_arrayIndex))
                 {
                     return null;
                 }
 
-                byte[] ret = new byte[iLen];
+                byte[] ret = new byte[length];
 
-                for (int i = 0; i < iLen; i++)
+                for (int i = 0; i < length; i++)
                 {
                     ret[i] = m_arrayData[m_arrayIndex++];
                 }
@@ -202,12 +202,12 @@ namespace Evleren.Core.Utils
 
         public char[] GetCharArray()
         {
-            UInt16 s = BitConverter.ToUInt16(m_arrayData, m_arrayIndex);
+            UInt16 length = BitConverter.ToUInt16(m_arrayData, m_arrayIndex);
             m_arrayIndex += 2;
 
-            char[] ret = new char[s];
+            char[] ret = new char[length];
             int j = 0;
-            int end = m_arrayIndex + s;
+            int end = m_arrayIndex + length;
 
             for (int i = m_arrayIndex; i < end; i++)
             {
@@ -340,7 +340,7 @@ namespace Evleren.Core.Utils
             }
         }
 
-        public void setChar(char _value)
+        public void SetChar(char _value)
         {
             if (m_arrayIndex <= (m_arrayData.Length - 2))
             {
@@ -350,17 +350,17 @@ namespace Evleren.Core.Utils
             }
         }
 
-        public void SetCharArray(char[] a)
+        public void SetCharArray(char[] _value)
         {
-            if (m_arrayIndex <= (m_arrayData.Length - (a.Length * 2) - 2))
+            if (m_arrayIndex <= (m_arrayData.Length - (_value.Length * 2) - 2))
             {
-                byte[] bytesLength = BitConverter.GetBytes((UInt16)a.Length);
+                byte[] bytesLength = BitConverter.GetBytes((UInt16)_value.Length);
                 bytesLength.CopyTo(m_arrayData, m_arrayIndex);
                 m_arrayIndex += 2;
 
-                for (int i = 0; i < a.Length; i++)
+                for (int i = 0; i < _value.Length; i++)
                 {
-                    byte[] bytes = BitConverter.GetBytes(a[i]);
+                    byte[] bytes = BitConverter.GetBytes(_value[i]);
                     bytes.CopyTo(m_arrayData, m_arrayIndex);
                     m_arrayIndex += 2;
                 }

@@ -91,9 +91,9 @@ namespace Evleren.Core.Utils
                     // Removes runs of '\n' that have an odd number of quotes after them, meaning
                     // they sit inside a quoted cell. A cell "x\ny" becomes "xy" and stays on one
                     // CSV row.
-                    string capitalised = Regex.Replace(callback.text, @"(?!(([^""]*""){2})*[^""]*$)\n+", string.Empty);
+                    string csvText = Regex.Replace(callback.text, @"(?!(([^""]*""){2})*[^""]*$)\n+", string.Empty);
 
-                    data = CoreFileIO.SplitCSVString(capitalised, true);
+                    data = CoreFileIO.SplitCSVString(csvText, true);
 
                     for (int i = 0; i < data.Length; i++)
                     {
@@ -131,9 +131,9 @@ namespace Evleren.Core.Utils
                     return;
                 }
 
-                string capitalised = Regex.Replace(callback.text, @"(?!(([^""]*""){2})*[^""]*$)\n+", string.Empty);
+                string csvText = Regex.Replace(callback.text, @"(?!(([^""]*""){2})*[^""]*$)\n+", string.Empty);
 
-                data = CoreFileIO.SplitCSVString(capitalised, true);
+                data = CoreFileIO.SplitCSVString(csvText, true);
 
                 for (int i = 0; i < data.Length; i++)
                 {
